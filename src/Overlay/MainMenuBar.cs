@@ -1,0 +1,28 @@
+using ImGuiNET;
+using PrincessStudioDefinition.Interface.UserInterface.Window;
+using PrincessStudioDefinition.Models;
+using PrincessStudioDefinition.Models.Battle.UnitCtrl;
+using PrincessStudioDefinition.Models.Overlay.Enum;
+using PrincessStudio.Overlay.Base;
+using System.Numerics;
+
+namespace PrincessStudio.Overlay;
+
+public class MainMenuBar : MenuBar
+{
+    public MainMenuBar()
+    {
+        // ResetLayout starts with Item2 set, unlike the window buttons.
+        buttons.Add((BuffParamKind.Label, "ResetLayout"), (false, true, false, null, null));
+
+        // Windows tools and Settings windows activated by menubar
+        buttons.Add((BuffParamKind.Label, PsImGuiWindows.WindowDisplayManager.ToString()), (true, false, false, null, null));
+        buttons.Add((BuffParamKind.Label, PsImGuiWindows.WindowSettings.ToString()), (true, false, false, null, null));
+        buttons.Add((BuffParamKind.Label, PsImGuiWindows.WindowMacroEditor.ToString()), (true, false, false, null, null));
+    }
+
+    public override void Show()
+    {
+        Show(true);
+    }
+}
