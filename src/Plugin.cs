@@ -28,8 +28,6 @@ public class Plugin : BasePlugin
 
         // On .NET 6, non-Unicode code pages are unavailable until this provider is registered.
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        // EPPlus needs a license context before any package is used.
-        OfficeOpenXml.ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
 
         BattleConfigurations.ConfigInitialize(Config);
 

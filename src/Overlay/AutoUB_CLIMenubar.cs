@@ -34,7 +34,7 @@ internal class AutoUB_CLIMenubar : MenuBar
     {
         // The result text shows in the GUI window's menubar; the lookup and casts throw if that
         // window is missing or of another type.
-        var menu = (AutoUB_GUIMenubar)((AutoUB_GUI)PsImGuiOverlay.m_windows[PsImGuiWindows.AutoUB_GUI]).menuBar;
+        var menu = (AutoUB_GUIMenubar)((AutoUB_GUI)PsImGuiOverlay.m_windows[PsImGuiWindows.AutoUBGUI]).menuBar;
         if (menu != null)
             menu.messages = SaveAsm();
     }

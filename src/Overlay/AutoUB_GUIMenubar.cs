@@ -2,26 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using ActionParameterSerializer.ActionParameter;
-using BepInEx.Unity.IL2CPP.Utils;
 using DearImGuiInjection;
 using ExcelDataReader;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.Injection;
-using PrincessStudio.Properties;
-using PrincessInjectorImGui.GUI.Base;
-using PrincessInjectorImGui.GUI.Styles;
 using PrincessStudio.Overlay.Base;
 using PrincessStudioDefinition;
-using PrincessStudioDefinition.Assets;
-using PrincessStudioDefinition.Command;
 using PrincessStudioDefinition.Config;
-using PrincessStudioDefinition.Extensions;
-using PrincessStudioDefinition.Interfaces;
 using PrincessStudioDefinition.Models;
 using PrincessStudioDefinition.Models.Battle;
-using PrincessStudioDefinition.Overlay.Extensions;
-using PrincessInjectorImGui.Utility;
 using ImGuiNET;
 using PrincessStudioDefinition.Models.Battle.UnitCtrl;
 using Elements;
@@ -113,7 +101,7 @@ namespace PrincessStudio.Overlay
 			var item = buttons[(BuffParamKind.Gauge, "Start")];
 			(bool e, bool s, bool h, Action a) = (item.effect, item.state, item.hide, item.OnClick);
 			buttons[(BuffParamKind.Gauge, "Start")] = (e, s, h, a,$"{CurrentEnableState}");
-			BattleConfigurations.UseAutoUBValue.Set(s);
+			BattleConfigurations.UseAutoUBValue.Set(CurrentEnableState == EnableState.Start);
 		}
 
 		void OnClickDelete() {

@@ -1,18 +1,15 @@
 using ImGuiNET;
-using Il2CppInterop.Runtime.Injection;
 using PrincessStudioDefinition;
 using PrincessStudioDefinition.Config;
-using PrincessStudioDefinition.GameData;
 using PrincessStudioDefinition.Models.Battle;
+using PrincessStudioDefinition.Models.Battle.UnitCtrl;
+using UnityEngine;
 using PrincessStudioDefinition.Models.Overlay;
 using PrincessStudioDefinition.Models.Overlay.Enum;
 using PrincessStudioDefinition.Utility;
-using PrincessStudioDefinition.Utility.Extensions;
 using System.Numerics;
 using PcrBase = Elements.Battle.Core;
 using PrincessStudioDefinition.Models.Db;
-using PrincessStudioDefinition.Models.Battle.Visualizer;
-using Bounds = PrincessStudioDefinition.Models.Battle.Visualizer.Bounds;
 
 namespace PrincessStudio.Overlay
 {
@@ -178,7 +175,9 @@ namespace PrincessStudio.Overlay
 
                 ImGui.EndPopup();
             }
-            ImGui.PopID();
+
+            if (messages is not null && m_open)
+                MessageBox();
         }
         /// <summary>
         /// 顯示UB時間軸
@@ -500,6 +499,7 @@ namespace PrincessStudio.Overlay
 
             // The returned text is what MessageBox displays.
             messages = EXCELHelper.OutputGuildTimeLine(ubExecTime, instance, excelName);
+            m_open = true;
         }
         public void MessageBox()
         {

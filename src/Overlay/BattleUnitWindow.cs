@@ -67,7 +67,7 @@ namespace PrincessStudio.Overlay
                     }
                     if (ImGui.IsItemHovered())
                     {
-                        if (ImGui.BeginTooltip())
+                        if (Utility.Extensions.ImGuiExtensions.BeginTooltip())
                         {
                             ImGui.TextColored(new System.Numerics.Vector4(252f / 255f, 212f / 255f, 0, 1), buffs[i]);
                             ImGui.EndTooltip();
@@ -81,7 +81,6 @@ namespace PrincessStudio.Overlay
             // width.
             ImGui.SameLine(ImGui.GetWindowContentRegionMax().X - ImGui.CalcTextSize(GetCtrlsValues(Identifier)?.Hp?.Text ?? "HP_Ratio").X);
             ImGui.Text(GetCtrlsValues(Identifier)?.Hp?.Text ?? "HP_Ratio");
-            ImGui.End();
         }
 
 
@@ -97,22 +96,22 @@ namespace PrincessStudio.Overlay
             {
                 switch (m_name)
                 {
-                    case "BuffBattleStatusX":
+                    case "PartyBuffStatusPanel":
                         unit = BattleData.BuffBattleStatusX.Instance.UnitCtrls.Reverse().ToList()[index - 1].Value.Name.Text;
                         break;
-                    case "LogBattleStatusX":
+                    case "EnemyBuffStatusPanel":
                         unit = BattleData.LogBattleStatusX.Instance.UnitCtrls.Reverse().ToList()[index - 1].Value.Name.Text;
                         break;
-                    case "BuffBattleStatusY":
+                    case "PartyDebuffStatusPanel":
                         unit = BattleData.BuffBattleStatusY.Instance.UnitCtrls.ToList()[index - 1].Value.Name.Text;
                         break;
-                    case "LogBattleStatusY":
+                    case "EnemyDebuffStatusPanel":
                         unit = BattleData.LogBattleStatusY.Instance.UnitCtrls.ToList()[index - 1].Value.Name.Text;
                         break;
-                    case "BuffBattleStatusZ":
+                    case "PartyAttackPatternPanel":
                         unit = BattleData.BuffBattleStatusZ.Instance.UnitCtrls.Reverse().ToList()[index - 1].Value.Name.Text;
                         break;
-                    case "LogBattleStatusZ":
+                    case "EnemyAttackPatternPanel":
                         unit = BattleData.LogBattleStatusZ.Instance.UnitCtrls.Reverse().ToList()[index - 1].Value.Name.Text;
                         break;
                 }
@@ -131,7 +130,7 @@ namespace PrincessStudio.Overlay
 
         /// <summary>
         /// Returns null when the identifier is not matched or Index is outside the list. Index is
-        /// 1-based. Only the X lists are reversed here.
+        /// 1-based. X and Z lists are read reversed, as in GetUnit.
         /// </summary>
         private UnitStatus? GetCtrlsValues(PsImGuiWindows identifier)
         {
@@ -139,12 +138,12 @@ namespace PrincessStudio.Overlay
             {
                 return identifier switch
                 {
-                    PsImGuiWindows.PrincessStudioBuffBattleStatusXWindow => BattleData.BuffBattleStatusX.Instance.UnitCtrls.Reverse().ToList()[this.Index - 1].Value,
-                    PsImGuiWindows.PrincessStudioLogBattleStatusXWindow => BattleData.LogBattleStatusX.Instance.UnitCtrls.Reverse().ToList()[this.Index - 1].Value,
-                    PsImGuiWindows.PrincessStudioBuffBattleStatusYWindow => BattleData.BuffBattleStatusY.Instance.UnitCtrls.ToList()[this.Index - 1].Value,
-                    PsImGuiWindows.PrincessStudioLogBattleStatusYWindow => BattleData.LogBattleStatusY.Instance.UnitCtrls.ToList()[this.Index - 1].Value,
-                    PsImGuiWindows.PrincessStudioBuffBattleStatusZWindow => BattleData.BuffBattleStatusZ.Instance.UnitCtrls.ToList()[this.Index - 1].Value,
-                    PsImGuiWindows.PrincessStudioLogBattleStatusZWindow => BattleData.LogBattleStatusZ.Instance.UnitCtrls.ToList()[this.Index - 1].Value,
+                    PsImGuiWindows.PartyBuffStatusPanel => BattleData.BuffBattleStatusX.Instance.UnitCtrls.Reverse().ToList()[this.Index - 1].Value,
+                    PsImGuiWindows.EnemyBuffStatusPanel => BattleData.LogBattleStatusX.Instance.UnitCtrls.Reverse().ToList()[this.Index - 1].Value,
+                    PsImGuiWindows.PartyDebuffStatusPanel => BattleData.BuffBattleStatusY.Instance.UnitCtrls.ToList()[this.Index - 1].Value,
+                    PsImGuiWindows.EnemyDebuffStatusPanel => BattleData.LogBattleStatusY.Instance.UnitCtrls.ToList()[this.Index - 1].Value,
+                    PsImGuiWindows.PartyAttackPatternPanel => BattleData.BuffBattleStatusZ.Instance.UnitCtrls.Reverse().ToList()[this.Index - 1].Value,
+                    PsImGuiWindows.EnemyAttackPatternPanel => BattleData.LogBattleStatusZ.Instance.UnitCtrls.Reverse().ToList()[this.Index - 1].Value,
                     _ => (UnitStatus?)null,
                 };
             }

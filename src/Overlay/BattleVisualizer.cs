@@ -393,7 +393,7 @@ namespace PrincessStudio.Overlay
                             RenderCleanup(unitStateInputData, null, ImGui.GetID(structId), 1, stateLabel);
 
                             //information tips.
-                            if (IsHoveredDict[unitStateInputData] && ImGui.BeginTooltip())
+                            if (IsHoveredDict[unitStateInputData] && ImGuiExtensions.BeginTooltip())
                             {
                                 ImGui.Text($"{StringEx.GetLocalizedValue("current_state")}：{stateLabel}");
                                 // start time
@@ -531,7 +531,7 @@ namespace PrincessStudio.Overlay
                                 var itemId = ImGui.GetID($"{data.GetDescription()}##{data.StartRenderFrameCount}{data.EndRenderFrameCount}");
                                 RenderCleanup(null, data, itemId, iii, data.GetDescription());
 
-                                if (IsHoveredDict[data] && ImGui.BeginTooltip())
+                                if (IsHoveredDict[data] && ImGuiExtensions.BeginTooltip())
                                 {
                                     ImGui.Text($"{StringEx.GetLocalizedValue("current_state")}：{data.GetDescription()}");
                                     ImGui.Text($"{StringEx.GetLocalizedValue("start_time")}：");

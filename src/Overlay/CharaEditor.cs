@@ -1,7 +1,4 @@
-using ActionParameterSerializer.Batch;
 using Elements;
-using Elements.Data;
-using Elements.MessageSystem;
 using ImGuiNET;
 using PrincessStudio.Overlay.Base;
 using PrincessStudioDefinition.Models;
@@ -92,7 +89,7 @@ public class CharaEditor : Window
                     return;
 
                 //udpate menubar window default values
-                var buffButton = menuBar.buttons.Where(x => x.Key == (item1: BuffParamKind.Invalid, item2: "BatchEdit") && x.Value.Item2).FirstOrDefault();
+                var buffButton = menuBar.buttons.Where(x => x.Key == (item1: BuffParamKind.Label, item2: "BatchEdit") && x.Value.Item2).FirstOrDefault();
 
                 // When no open BatchEdit button is found, FirstOrDefault returns a default pair
                 // whose Item2 is false, so nothing is reset.

@@ -1,7 +1,6 @@
 using System.Linq;
 using ImGuiNET;
 using PrincessStudioDefinition.Controllers;
-using PrincessStudioDefinition.Interface.UserInterface.Window;
 using PrincessStudioDefinition.Models;
 using PrincessStudioDefinition.Models.Battle.UnitCtrl;
 using PrincessStudioDefinition.Models.Db;

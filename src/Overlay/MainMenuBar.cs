@@ -1,5 +1,4 @@
 using ImGuiNET;
-using PrincessStudioDefinition.Interface.UserInterface.Window;
 using PrincessStudioDefinition.Models;
 using PrincessStudioDefinition.Models.Battle.UnitCtrl;
 using PrincessStudioDefinition.Models.Overlay.Enum;
@@ -19,6 +18,9 @@ public class MainMenuBar : MenuBar
         buttons.Add((BuffParamKind.Label, PsImGuiWindows.WindowDisplayManager.ToString()), (true, false, false, null, null));
         buttons.Add((BuffParamKind.Label, PsImGuiWindows.WindowSettings.ToString()), (true, false, false, null, null));
         buttons.Add((BuffParamKind.Label, PsImGuiWindows.WindowMacroEditor.ToString()), (true, false, false, null, null));
+        // Toggles read by the BattleResult and ServerSettings windows.
+        buttons.Add((BuffParamKind.Tendency, PsImGuiWindows.BattleResult.ToString()), (true, false, false, null, null));
+        buttons.Add((BuffParamKind.IGNORE_UNIT_CHECK_FLAG, PsImGuiWindows.ServerConfigurations.ToString()), (true, false, false, null, null));
     }
 
     public override void Show()

@@ -1,4 +1,3 @@
-using BepInEx.Unity.IL2CPP.Utils;
 using DearImGuiInjection;
 using ImGuiNET;
 using PrincessStudio.Overlay.Base;
@@ -6,6 +5,7 @@ using PrincessStudio.Utility;
 using PrincessStudioDefinition.Controllers;
 using PrincessStudioDefinition.Models.Overlay;
 using PrincessStudioDefinition.Models.Overlay.Enum;
+using PrincessStudioDefinition.Models.Battle.UnitCtrl;
 
 
 namespace PrincessStudio.Overlay
@@ -34,10 +34,10 @@ namespace PrincessStudio.Overlay
                 if (m_menuBar == null) return;
                 // Buttons are keyed by (Kind, Key); Item2 is the pressed state. It is cleared
                 // before the reset, keeping Item1, so the layout resets once per click.
-                if (m_menuBar.buttons[(Kind: PsMenubarKind.SYSTEM, Key: "ResetLayout")].Item2)
+                if (m_menuBar.buttons[(Kind: BuffParamKind.Label, Key: "ResetLayout")].Item2)
                 {
                     // Reset layout button action is done, let's unset the button state and display the default layout
-                    m_menuBar.buttons[(Kind: PsMenubarKind.SYSTEM, Key: "ResetLayout")] = (m_menuBar.buttons[(Kind: PsMenubarKind.SYSTEM, Key: "ResetLayout")].Item1, false, false, null, null);
+                    m_menuBar.buttons[(Kind: BuffParamKind.Label, Key: "ResetLayout")] = (m_menuBar.buttons[(Kind: BuffParamKind.Label, Key: "ResetLayout")].Item1, false, false, null, null);
                     // The reset runs before any window's Show in this frame.
                     ResetToDefaultLayout(mainDockSpace);
                 }

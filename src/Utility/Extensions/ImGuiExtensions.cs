@@ -30,6 +30,16 @@ public static class ImGuiExtensions
     {
         return ImGuiNative.igItemAdd(bb, id, nav_bb.NativePtr, (IntPtr)extra_flags) != 0;
     }
+
+    /// <summary>
+    /// BeginTooltip in the form that returns whether the tooltip is open; in ImGui 1.89.1 it always
+    /// opens.
+    /// </summary>
+    public static bool BeginTooltip()
+    {
+        ImGui.BeginTooltip();
+        return true;
+    }
 }
 
 /// <summary>

@@ -2,9 +2,9 @@ using System;
 using System.Numerics;
 namespace PrincessStudio.Utility.Extensions
 {
-    internal class NumericsExtensions
+    internal static class NumericsExtensions
     {
-        public static Vector2 ImMin(Vector2 lhs, Vector2 rhs)
+        public static Vector2 ImMin(this Vector2 lhs, Vector2 rhs)
         {
             return new Vector2(MathF.Min(lhs.X, rhs.X), MathF.Min(lhs.Y, rhs.Y));
         }
@@ -12,7 +12,7 @@ namespace PrincessStudio.Utility.Extensions
         /// <summary>
         /// Clamps each axis on its own; Math.Clamp throws if a min component exceeds its max.
         /// </summary>
-        public static Vector2 ImClamp(Vector2 v, Vector2 mn, Vector2 mx)
+        public static Vector2 ImClamp(this Vector2 v, Vector2 mn, Vector2 mx)
         {
             Vector2 result;
             float _x = Math.Clamp(v.X, mn.X, mx.X);
