@@ -6,6 +6,7 @@ using PrincessStudio.Utility;
 
 using PrincessStudioDefinition;
 using PrincessStudioDefinition.Config;
+using PrincessStudioDefinition.Controllers;
 
 using System.Text;
 
@@ -30,6 +31,9 @@ public class Plugin : BasePlugin
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
         BattleConfigurations.ConfigInitialize(Config);
+        new HarmonyLib.Harmony("PrincessStudio").PatchAll(typeof(Plugin).Assembly);
+        // Nothing draws until the session has started.
+        RpcManager.Start();
 
         PsImGuiOverlay.InitializeOverlay();
         // Subscribed after InitializeOverlay so the first rendered frame sees set-up windows.

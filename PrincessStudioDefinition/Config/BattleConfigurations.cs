@@ -5,8 +5,8 @@ using PrincessStudioDefinition.Models.Battle;
 namespace PrincessStudioDefinition.Config;
 
 /// <summary>
-/// One setting in the BepInEx .cfg file, kept there as JSON. Get hands back the held value, so an
-/// edit made in place is written by the next Set; each Set writes the file.
+/// One setting in the BepInEx .cfg file, kept there as JSON (a string as it is). Get hands back the
+/// held value, so an edit made in place is written by the next Set; each Set writes the file.
 /// </summary>
 public class ConfigValue<T>
 {
@@ -17,17 +17,19 @@ public class ConfigValue<T>
     internal ConfigValue(ConfigFile file, string section, string key, T defaultValue, string description, Func<T, T> check = null)
     {
         _check = check ?? (v => v);
-        _entry = file.Bind(section, key, JsonSerializer.Serialize(defaultValue), description);
-        try { _value = JsonSerializer.Deserialize<T>(_entry.Value); }
+        _entry = file.Bind(section, key, Serialize(defaultValue), description);
+        try { _value = typeof(T) == typeof(string) ? (T)(object)_entry.Value : JsonSerializer.Deserialize<T>(_entry.Value); }
         catch (JsonException) { _value = defaultValue; }
     }
+
+    private static string Serialize(T value) => value is string text ? text : JsonSerializer.Serialize(value);
 
     public T Get() => _value = _check(_value);
 
     public void Set(T value)
     {
         _value = _check(value);
-        _entry.Value = JsonSerializer.Serialize(_value);
+        _entry.Value = Serialize(_value);
     }
 }
 

@@ -20,6 +20,7 @@ public static class RpcManager
 
     public static Task Start() => Task.Run(async () =>
     {
+        bool reported = false;
         while (true)
         {
             try
@@ -36,7 +37,8 @@ public static class RpcManager
             }
             catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException)
             {
-                Log.Debug($"Server not reached: {e.Message}");
+                if (!reported) Log.Warning($"Server not reached yet: {e.Message}");
+                reported = true;
             }
             await Task.Delay(PollInterval);
         }

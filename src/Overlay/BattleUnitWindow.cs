@@ -48,6 +48,9 @@ namespace PrincessStudio.Overlay
                 BattleData.BuffBattleStatusY.Instance.Update(time);
                 BattleData.BuffBattleStatusZ.Instance.Update(time);
             }
+            // The buff list shows the kinds whose buttons are on in the panel's menu bar.
+            if (GetCtrlsValues(Identifier) is { } shown)
+                shown.Filter = Parent.menuBar.buttons.Where(b => b.Value.state).Select(b => b.Key.Kind).ToHashSet();
             ImGui.Text(GetCtrlsValues(Identifier)?.Status.Text ?? "Status");
             // Leaves one text line under the list for the TP/HP row.
             float height = ImGui.GetContentRegionAvail().Y - 1.0f * ImGui.GetTextLineHeightWithSpacing();

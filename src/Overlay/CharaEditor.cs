@@ -1,6 +1,7 @@
 using Elements;
 using ImGuiNET;
 using PrincessStudio.Overlay.Base;
+using PrincessStudioDefinition.Controllers;
 using PrincessStudioDefinition.Models;
 using PrincessStudioDefinition.Models.Battle.UnitCtrl;
 using PrincessStudioDefinition.Models.Db;
@@ -36,6 +37,39 @@ public class CharaEditor : Window
     public static CharaEditor Instance => instance ??= new CharaEditor(PsImGuiWindows.CharaEditor.ToString());
 
     int selectedUnit = 0;
+
+    private static readonly string[] HeaderColumn =
+        { "Level", "Rarity", "Love", "Promotion", "Equip", "UB Level", "Skill 1 Level", "Skill 2 Level", "EX Skill Level", "Unique Equip Level", "Unique Equip 2 Level" };
+
+    /// <summary>
+    /// The icon grid, then the batch parameters while BatchEdit is on, else the selected unit's
+    /// rows. The icons are the game's unit textures made into views through the D3D11 device; with
+    /// no device none is made, and the grid stays empty.
+    /// </summary>
+    protected override void FillInsideWindow()
+    {
+        var config = menuBar.buttons[(BuffParamKind.Character, "Self")].state ? ApiController.Session.Config : ApiController.Session.OpponentConfig;
+        if (config == null) return;
+
+        int column = 0;
+        foreach (var unit in ShaderResourceViews.ToList())
+        {
+            CreateToggleImageButton(unit);
+            if (++column % 10 != 0) ImGui.SameLine();
+        }
+        ImGui.NewLine();
+
+        if (menuBar.buttons[(BuffParamKind.Label, "BatchEdit")].state)
+        {
+            for (int row = 0; row < BatchEditorParameter.Length; row++)
+                BatchEditorParameter[row] = InputText(HeaderColumn[row], BatchEditorParameter[row]);
+        }
+        else if (config.Characters.FirstOrDefault(Selectable2) is { } unit)
+        {
+            for (int row = 0; row < HeaderColumn.Length; row++)
+                InputUnit(row, unit, HeaderColumn);
+        }
+    }
 
     private bool Selectable(KeyValuePair<(int unitId, eUnitBattlePos unitBattlePos), (ShaderResourceView? iconTexture, bool isToggle)> x)
     {
