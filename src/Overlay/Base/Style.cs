@@ -7,8 +7,8 @@ public abstract class Style : Window
 {
     protected Style(string name, Window parent = null) : base(name, parent) { }
 
-    /// <summary>The timeline's width at scale 1: 20 pixels a second.</summary>
-    public float TimelinePixelX = 1800f;
+    /// <summary>The timeline's width at scale 1: a pixel a logical frame, 90 seconds of 60.</summary>
+    public float TimelinePixelX = 5400f;
     public float TimelinePixelY;
     public float TimelineScale = 1f;
     public Vector2 TimelineOffset;

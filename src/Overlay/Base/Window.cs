@@ -16,9 +16,10 @@ public abstract class Window
     public bool m_isOpened = true;
     private int m_layoutResetFrame = -1;
 
+    /// <summary>A child window's ImGui id is scoped by its parent's name, so its shown name may change.</summary>
     protected Window(string name, Window parent = null)
     {
-        m_name = name;
+        m_name = parent == null ? name : $"{name}###{name}{parent.m_name}";
         m_parent = parent;
     }
 
@@ -27,22 +28,17 @@ public abstract class Window
         if (!m_isOpened) return;
 
         var flags = menuBar != null ? ImGuiWindowFlags.MenuBar : ImGuiWindowFlags.None;
-        if (ImGui.Begin(m_name, ref m_isOpened, flags))
+        bool visible = ImGui.Begin(m_name, ref m_isOpened, flags);
+        if (visible) menuBar?.Show();
+        m_dockSpace?.Show(visible ? ImGuiDockNodeFlags.None : ImGuiDockNodeFlags.KeepAliveOnly);
+        // The layout is set a frame after the reset, once the docking has been applied, and also
+        // while the window is a hidden tab, so that its children dock.
+        if (m_layoutResetFrame >= 0 && ImGui.GetFrameCount() > m_layoutResetFrame)
         {
-            menuBar?.Show();
-            // The layout is set a frame after the reset, once the docking has been applied.
-            if (m_layoutResetFrame >= 0 && ImGui.GetFrameCount() > m_layoutResetFrame)
-            {
-                m_layoutResetFrame = -1;
-                SetDefaultLayout();
-            }
-            m_dockSpace?.Show();
-            FillInsideWindow();
+            m_layoutResetFrame = -1;
+            SetDefaultLayout();
         }
-        else
-        {
-            m_dockSpace?.Show(ImGuiDockNodeFlags.KeepAliveOnly);
-        }
+        if (visible) FillInsideWindow();
         ImGui.End();
 
         foreach (var child in m_children)
