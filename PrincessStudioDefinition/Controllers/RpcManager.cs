@@ -63,7 +63,7 @@ public static class RpcManager
 
     private static void Send<T>(HttpMethod method, string path, T body)
     {
-        using var response = Client.Send(new HttpRequestMessage(method, Url(path)) { Content = JsonContent.Create(body) });
+        using var response = Client.Send(new HttpRequestMessage(method, Url(path)) { Content = new StringContent(JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json") });
         response.EnsureSuccessStatusCode();
     }
 

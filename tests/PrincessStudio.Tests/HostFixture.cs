@@ -1,0 +1,56 @@
+using System.Numerics;
+using Host;
+using ImGuiNET;
+using PrincessStudioDefinition;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PrincessStudio.Tests;
+
+/// <summary>
+/// One example host for the whole run, as the plug-in is loaded once a process: built in a fresh
+/// work folder, then logged in and given the sample battle. What holds before the login is kept.
+/// </summary>
+public sealed class HostFixture : IDisposable
+{
+    public HostFixture()
+    {
+        var work = Path.Combine(Path.GetTempPath(), "ps-tests-" + Guid.NewGuid().ToString("N"));
+        Host = new HostApp(work);
+        Run("cursor on", "frames 2");
+        VerticesBeforeLogin = ImGui.GetDrawData().TotalVtxCount;
+        Run("login", "frames 3");
+        Run("battle sample-battle.txt", "frames 3");
+        SampleBattle = BattleDataProcessor.Instance;
+    }
+
+    public HostApp Host { get; }
+    public int VerticesBeforeLogin { get; }
+    public BattleDataProcessor SampleBattle { get; }
+
+    public void Run(params string[] commands) => Host.RunScript(commands);
+
+    public static string Data(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);
+
+    /// <summary>Runs fn inside the named window (appended to, as ImGui allows) during the next frame.</summary>
+    public T InWindow<T>(string window, Func<T> fn)
+    {
+        T result = default;
+        void Probe()
+        {
+            ImGui.Begin(window);
+            result = fn();
+            ImGui.End();
+        }
+        DearImGuiInjection.DearImGuiInjection.Render += Probe;
+        Run("frames 1");
+        DearImGuiInjection.DearImGuiInjection.Render -= Probe;
+        return result;
+    }
+
+    public void Dispose() => Host.Dispose();
+}
+
+[CollectionDefinition("host")]
+public class HostCollection : ICollectionFixture<HostFixture> { }
