@@ -136,20 +136,23 @@ public sealed class HostApp : IDisposable
                 Frame();
                 break;
             case "wheel":
-                if (Word(2) == "ctrl") io.AddKeyEvent(ImGuiKey.LeftCtrl, true);
+                bool ctrl = Word(2) == "ctrl";
+                io.AddKeyEvent(ImGuiKey.LeftCtrl, ctrl);
+                io.AddKeyEvent(ImGuiKey.ImGuiMod_Ctrl, ctrl);
                 Frame();
                 io.AddMouseWheelEvent(0, Number(1));
                 Frame();
                 io.AddKeyEvent(ImGuiKey.LeftCtrl, false);
+                io.AddKeyEvent(ImGuiKey.ImGuiMod_Ctrl, false);
                 Frame();
                 break;
             case "key":
-                var modifier = Word(2) == "ctrl" ? ImGuiKey.LeftCtrl : Word(2) == "shift" ? ImGuiKey.LeftShift : ImGuiKey.None;
-                if (modifier != ImGuiKey.None) io.AddKeyEvent(modifier, true);
+                var (modifier, mod) = Word(2) == "ctrl" ? (ImGuiKey.LeftCtrl, ImGuiKey.ImGuiMod_Ctrl) : Word(2) == "shift" ? (ImGuiKey.LeftShift, ImGuiKey.ImGuiMod_Shift) : (ImGuiKey.None, ImGuiKey.None);
+                if (modifier != ImGuiKey.None) { io.AddKeyEvent(modifier, true); io.AddKeyEvent(mod, true); }
                 io.AddKeyEvent(Enum.Parse<ImGuiKey>(Word(1), true), true);
                 Frame();
                 io.AddKeyEvent(Enum.Parse<ImGuiKey>(Word(1), true), false);
-                if (modifier != ImGuiKey.None) io.AddKeyEvent(modifier, false);
+                if (modifier != ImGuiKey.None) { io.AddKeyEvent(modifier, false); io.AddKeyEvent(mod, false); }
                 Frame();
                 break;
             case "text":

@@ -21,12 +21,15 @@ public sealed class HostFixture : IDisposable
         Run("cursor on", "frames 2");
         VerticesBeforeLogin = ImGui.GetDrawData().TotalVtxCount;
         Run("login", "frames 3");
+        LogsBeforeBattle = BattleDataProcessor.Instance.ReceivedLogList.Count;
         Run("battle sample-battle.txt", "frames 3");
         SampleBattle = BattleDataProcessor.Instance;
     }
 
     public HostApp Host { get; }
     public int VerticesBeforeLogin { get; }
+    /// <summary>The overlay drew its frames after the login with no battle yet: this many logs.</summary>
+    public int LogsBeforeBattle { get; }
     public BattleDataProcessor SampleBattle { get; }
 
     public void Run(params string[] commands) => Host.RunScript(commands);

@@ -21,6 +21,7 @@ public class StartTests(HostFixture fixture)
         Assert.Contains(fixture.Host.Server.Url.TrimEnd('/'), File.ReadAllText(fixture.Host.ConfigPath));
 
         Assert.Equal(0, fixture.VerticesBeforeLogin);
+        Assert.Equal(0, fixture.LogsBeforeBattle);
         Assert.NotNull(ApiController.Session.SessionId);
         Assert.Equal(20261213, ApiController.Session.Config.Seed);
         Assert.Equal(180, ApiController.Session.OpponentConfig.Characters[0].level);

@@ -1,0 +1,307 @@
+using System.Reflection;
+using System.Text;
+using Elements;
+using Elements.Battle;
+using ImGuiNET;
+using PrincessStudio.Overlay;
+using PrincessStudioDefinition;
+using PrincessStudioDefinition.Config;
+using PrincessStudioDefinition.Controllers;
+using PrincessStudioDefinition.Models.Battle;
+using PrincessStudioDefinition.Models.Battle.UnitCtrl;
+using PrincessStudioDefinition.Models.Overlay.Enum;
+using PrincessStudioDefinition.Utility;
+using Xunit;
+
+namespace PrincessStudio.Tests;
+
+/// <summary>The jobs as a user runs them: clicks at the places the default layout puts things (1600x900).</summary>
+[Collection("host")]
+public class OverlayTests(HostFixture fixture)
+{
+    private static T Window<T>(PsImGuiWindows window) => (T)(object)PsImGuiOverlay.m_windows[window];
+    private static bool MainButton(BuffParamKind kind, string key) => PsImGuiOverlay.m_menuBar.buttons[(kind, key)].state;
+
+    [Fact]
+    public void ResetLayoutDocksThePanelsAndClearsItsPress()
+    {
+        fixture.Run("click 49 9", "frames 3");
+
+        uint Dock(string window) => fixture.InWindow(window, ImGui.GetWindowDockID);
+        Assert.NotEqual(0u, Dock("Output"));
+        Assert.Equal(Dock("Output"), Dock("PartyBuffStatusPanel"));
+        Assert.Equal(Dock("Output"), Dock("AutoUBCLI"));
+        Assert.NotEqual(Dock("Output"), Dock("BattleVisualizer"));
+        Assert.NotEqual(Dock("BattleVisualizer"), Dock("AutoUBGUI"));
+        Assert.NotEqual(0u, Dock("Unit_1###Unit_1PartyBuffStatusPanel"));
+        Assert.False(MainButton(BuffParamKind.Label, "ResetLayout"));
+    }
+
+    [Fact]
+    public void TheVisualizerOpensDetailsZoomsPansMeasuresAndFolds()
+    {
+        var visualizer = Window<BattleVisualizer>(PsImGuiWindows.BattleVisualizer);
+        BattleDataProcessor.Instance = fixture.SampleBattle;
+        fixture.Run("click 49 9", "frames 3");
+        visualizer.TimelineScale = 1;
+        visualizer.TimelineOffset = default;
+        int details = PsImGuiOverlay.m_stateDetails.Count;
+
+        // Hiyori's first attack bar: hovering shows its tooltip, a click opens its details.
+        fixture.Run("mouse 40 87");
+        Assert.Contains(visualizer.IsHoveredDict, h => h.Value && h.Key is UnitStateInputData { UnitId: 100101, StartLogicalFrameCount: 20 });
+        fixture.Run("click 40 87");
+        Assert.Equal(details + 1, PsImGuiOverlay.m_stateDetails.Count);
+
+        fixture.Run("click 5 65");
+        Assert.True(visualizer.IsOpenDict["Hiyori [100101]"]);
+
+        fixture.Run("click 700 450", "wheel 1 ctrl");
+        Assert.Equal(MathF.Exp(0.2f), visualizer.TimelineScale, 3);
+        fixture.Run("drag 700 450 600 450 right");
+        Assert.True(visualizer.TimelineOffset.X < 0);
+        fixture.Run("drag 650 450 800 450");
+        Assert.Equal(650, visualizer.RangeSelectionStart);
+        Assert.False(visualizer.IsSelectingRange);
+
+        foreach (var window in PsImGuiOverlay.m_stateDetails.Keys.ToList()) window.m_isOpened = false;
+        fixture.Run("frames 2");
+        Assert.Empty(PsImGuiOverlay.m_stateDetails);
+    }
+
+    [Fact]
+    public void TheStatusPanelsShowEachUnitAndFilterByKind()
+    {
+        BattleDataProcessor.Instance = fixture.SampleBattle;
+        fixture.Run("click 49 9", "frames 3", "click 187 601", "frames 2");
+        var party = BattleData.BuffBattleStatusX.Instance.UnitCtrls;
+        Assert.Equal(new[] { "Hiyori", "Yui", "Rei", "Misogi", "Matsuri" }, party.Values.Select(u => u.Name.Text));
+        Assert.Equal("HP 89130/100000", party[100101].Hp.Text);
+        Assert.Equal("TP 1000", party[100101].Tp.Text);
+
+        fixture.Run("click 19 621", "frames 1");
+        Assert.Equal(new[] { BuffParamKind.ATK }, party[100101].Filter);
+        fixture.Run("click 19 621", "frames 1");
+        Assert.Empty(party[100101].Filter);
+    }
+
+    [Fact]
+    public void OutputFiltersByUnit()
+    {
+        fixture.Run("click 49 9", "frames 3", "click 1221 601", "frames 2", "click 99 621", "frames 2", "click 60 661", "frames 2");
+        var menu = (OutputMenubar)Window<Output>(PsImGuiWindows.Output).menuBar;
+        Assert.Equal((1, "100101"), (menu.filter_unit_index, menu.filter_unit_id));
+        fixture.Run("click 99 621", "frames 2", "click 60 644", "frames 2");
+        Assert.Equal("All Units", menu.filter_unit_id);
+    }
+
+    [Fact]
+    public void AutoUBGuiAddsTimelinesAndTimesAndStartsAndRuns()
+    {
+        fixture.Run("click 49 9", "frames 3");
+        var menu = (AutoUB_GUIMenubar)Window<AutoUB_GUI>(PsImGuiWindows.AutoUBGUI).menuBar;
+        int count = BattleConfigurations.TimeLineDataValues.Get().Count;
+        BattleConfigurations.AutoUB_GUISelectedIndexValue.Set(count - 1);
+
+        fixture.Run("click 1381 47", "frames 2");
+        Assert.Equal(count + 1, BattleConfigurations.TimeLineDataValues.Get().Count);
+        Assert.Equal(count, BattleConfigurations.AutoUB_GUISelectedIndexValue.Get());
+
+        fixture.Run("click 1521 91", "frames 3", "text 120", "key Enter", "frames 2");
+        Assert.Equal(new List<float> { 120 }, BattleConfigurations.TimeLineDataValues.Get()[count].PlayerGroupData.UBExecTimeData[0]);
+
+        fixture.Run("click 1279 47");
+        Assert.True(BattleConfigurations.UseAutoUBValue.Get());
+        Assert.Equal("Start", menu.buttons[(BuffParamKind.Gauge, "Start")].text);
+        fixture.Run("click 1279 47");
+        Assert.False(BattleConfigurations.UseAutoUBValue.Get());
+        fixture.Run("click 1229 47");
+        Assert.Equal("Render", menu.buttons[(BuffParamKind.Gauge, "UBType")].text);
+        fixture.Run("click 1229 47");
+
+        // A cancelled import leaves the blank timeline it added, and no message.
+        fixture.Run("dialog cancel", "click 1429 47", "frames 2");
+        Assert.Equal(count + 2, BattleConfigurations.TimeLineDataValues.Get().Count);
+        Assert.Null(menu.messages);
+        fixture.Run("click 1334 47", "frames 1", "click 1334 47", "frames 1");
+        Assert.Equal(count, BattleConfigurations.TimeLineDataValues.Get().Count);
+
+        ManagerSingleton<ViewManager>.Instance.CurrentViewId = eViewId.CLAN_BATTLE_BATTLE_MAP;
+        int starts = ClanBattleUtil.BattleStartRequests;
+        fixture.Run("click 1477 47", "frames 2");
+        Assert.Equal(starts + 1, ClanBattleUtil.BattleStartRequests);
+        Assert.Equal(1, ManagerSingleton<SaveDataManager>.Instance.MultiTargetConfirm);
+        ManagerSingleton<ViewManager>.Instance.CurrentViewId = eViewId.MYPAGE;
+
+        var battle = BattleResourceManager.Instance.BattleManager;
+        battle.GameState = eBattleGameState.WAVE_IN_PROGRESS;
+        fixture.Run("click 1524 47", "frames 2");
+        Assert.True(battle.Retired);
+    }
+
+    [Fact]
+    public void AutoUBGuiImportsATimelineFromExcel()
+    {
+        fixture.Run("click 49 9", "frames 3");
+        var menu = (AutoUB_GUIMenubar)Window<AutoUB_GUI>(PsImGuiWindows.AutoUBGUI).menuBar;
+        var path = Path.Combine(fixture.Host.WorkDir, "import.xlsx");
+        DataTests.WriteWorkbook(path, EXCELHelper.TimelineSheet, new object[,]
+            { { "Name", "imported", "FrameType", 0 }, { "Unit_1", "Unit_2", "", "" }, { 100101, 100201, "", "" }, { 80.5, 1500, "", "" } });
+
+        fixture.Run($"dialog {path}", "click 1429 47");
+        for (int i = 0; i < 200 && menu.messages == null; i++) fixture.Run("frames 1");
+        Assert.Equal("Success!", menu.messages);
+        var imported = BattleConfigurations.TimeLineDataValues.Get()[BattleConfigurations.AutoUB_GUISelectedIndexValue.Get()];
+        // Times under 90 are seconds left and become logical frames.
+        Assert.Equal(("imported", 570f, 1500f, 6), (imported.TimeLineName, imported.PlayerGroupData.UBExecTimeData[0][0], imported.PlayerGroupData.UBExecTimeData[1][0], imported.PlayerGroupData.UBExecTimeData.Count));
+        menu.m_open = false;
+        menu.messages = null;
+        fixture.Run("click 1334 47", "frames 2");
+    }
+
+    [Fact]
+    public void AutoUBCliSavesTheEncodedAssemblyFile()
+    {
+        fixture.Run("click 49 9", "frames 3", "click 57 601", "frames 2", "click 300 750", "key A ctrl", "text ub(1, 300)", "frames 1");
+        Assert.Equal("ub(1, 300)", AutoUB_CLI.Editor.AllText);
+        Assert.Equal("0:10", AutoUB_CLI.Editor.CursorPosition.ToString());
+
+        var path = Path.Combine(fixture.Host.WorkDir, "cli.asm");
+        File.WriteAllText(path, "chosen");
+        fixture.Run($"dialog {path}", "click 25 621", "frames 1");
+        Assert.Equal(EXCELHelper.DGBVSABFBF(Encoding.UTF8.GetBytes("ub(1, 300)"), "PrincessStudio"), File.ReadAllBytes(path + "_autoubs.asm"));
+        Assert.False(File.Exists(path));
+        var menu = (AutoUB_GUIMenubar)Window<AutoUB_GUI>(PsImGuiWindows.AutoUBGUI).menuBar;
+        Assert.Equal($"Asm Save Path Is：{path}\nPlease check it out!", menu.messages);
+        menu.m_open = false;
+        menu.messages = null;
+    }
+
+    [Fact]
+    public void BattleResultSavesViewsEditsAndExportsABattle()
+    {
+        BattleDataProcessor.Instances.Remove(fixture.SampleBattle);
+        BattleDataProcessor.Instances.Add(fixture.SampleBattle);
+        fixture.Run("click 49 9", "frames 3", "click 553 9", "frames 2");
+        try
+        {
+            int count = BattleConfigurations.TimeLineDataValues.Get().Count;
+            fixture.Run("click 40 52 right", "frames 2", "click 60 58", "frames 3", "key Enter", "frames 2");
+            var saved = BattleConfigurations.TimeLineDataValues.Get()[count];
+            Assert.Equal((0, "Unamed Solution"), (saved.FrameType, saved.TimeLineName));
+            // Hiyori's and Rei's UBs at logical frame 1320 are ranked by their render frames.
+            Assert.Equal(new List<float> { 300, 1320 }, saved.PlayerGroupData.UBExecTimeData[0]);
+            Assert.Equal(new List<float> { 420, 1320.01f }, saved.PlayerGroupData.UBExecTimeData[2]);
+
+            int visualizers = PsImGuiOverlay.m_battleVisualizers.Count;
+            fixture.Run("click 40 52 right", "frames 2", "click 60 75", "frames 2");
+            Assert.Equal(visualizers + 1, PsImGuiOverlay.m_battleVisualizers.Count);
+            Assert.Same(fixture.SampleBattle, PsImGuiOverlay.m_battleVisualizers.Keys.Last().instance);
+            PsImGuiOverlay.m_battleVisualizers.Keys.Last().m_isOpened = false;
+
+            fixture.Run("click 40 52 right", "frames 2", "click 60 110", "frames 2");
+            Assert.StartsWith("-- Wyvern seed 20261213\nub(1, 300) -- Hiyori, render frame 300\n", AutoUB_CLI.Editor.AllText);
+            Assert.Contains("//[{\"column\":1,\"unit_id\":100101,\"name\":\"Hiyori\"}", AutoUB_CLI.Editor.AllText);
+
+            fixture.Run("click 40 52 right", "frames 2", "click 60 126", "frames 2");
+            Assert.True(File.Exists(Path.Combine(fixture.Host.WorkDir, "Wyvern-HiyoriYuiReiMisogiMatsuri-607(" + fixture.SampleBattle.TotalCriticalDamage / 10000 + ")w.xlsx")));
+            typeof(BattleResult).GetField("m_open", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Window<BattleResult>(PsImGuiWindows.BattleResult), false);
+            fixture.Run("frames 2");
+            Assert.DoesNotContain(PsImGuiOverlay.m_battleVisualizers, v => !v.Value);
+        }
+        finally
+        {
+            fixture.Run("click 553 9", "frames 2");
+        }
+    }
+
+    [Fact]
+    public void ServerSettingsSaveToTheServerCheckMinionsAndPushTalents()
+    {
+        fixture.Run("click 49 9", "frames 3", "click 678 9", "frames 2");
+        try
+        {
+            BattleConfigurations.MinionValues.Set(new int[5]);
+            int lap = ApiController.Session.Config.Lap;
+            fixture.Run("click 1544 94", "frames 1");
+            Assert.Equal(lap + 1, (int)fixture.Host.Server.Config["Lap"]);
+
+            // A minion id out of range is dropped; one in range is kept.
+            fixture.Run("click 1450 304", "key A ctrl", "text 123", "key Enter", "frames 1");
+            Assert.Equal(0, BattleConfigurations.MinionValues.Get()[0]);
+            fixture.Run("click 1450 304", "key A ctrl", "text 400500", "key Enter", "frames 1");
+            Assert.Equal(400500, BattleConfigurations.MinionValues.Get()[0]);
+
+            fixture.Run("click 1473 431", "frames 2", "click 1473 472", "frames 2");
+            Assert.Equal(3, ApiController.Session.Config.TalentLevels[0]);
+            Assert.Equal(250, Singleton<UserData>.Instance.PrincessKnightInfo.TalentLevelInfoList[0].total_point);
+        }
+        finally
+        {
+            BattleConfigurations.MinionValues.Set(new int[5]);
+            fixture.Run("click 678 9", "frames 2");
+        }
+    }
+
+    [Fact]
+    public void CharaEditorBatchEditsSelfOrOpponentAndImportsExcel()
+    {
+        var menu = Window<CharaEditor>(PsImGuiWindows.EditCharacter).menuBar;
+        fixture.Run("click 49 9", "frames 3", "click 400 200", "frames 2");
+        Assert.True(menu.buttons[(BuffParamKind.Label, "BatchEdit")].state);
+
+        fixture.Run("click 86 88", "frames 1");
+        var self = fixture.Host.Server.Config["Characters"].AsArray();
+        Assert.All(self.Where(c => (int)c["unit_id"] != 170101), c => Assert.Equal(249, (long)c["level"]));
+        Assert.Equal(200, (long)self.Single(c => (int)c["unit_id"] == 170101)["level"]);
+        Assert.Equal(new long[] { 6, 6, 5, 5, 5 }, self.Take(5).Select(c => (long)c["rarity"]));
+
+        try
+        {
+            // Min for the opponent alone.
+            fixture.Run("click 204 88", "click 397 88", "click 338 88", "click 86 88", "frames 1");
+            Assert.Equal("Min", menu.buttons[(BuffParamKind.Label, "BatchEditorParameterType")].text);
+            Assert.All(fixture.Host.Server.OpponentConfig["Characters"].AsArray().Where(c => (int)c["unit_id"] != 170101), c => Assert.Equal(1, (long)c["level"]));
+
+            var path = Path.Combine(fixture.Host.WorkDir, "characters.xlsx");
+            var cells = new object[3, 19];
+            for (int c = 0; c < 19; c++) cells[2, c] = c + 1;
+            cells[2, 0] = 100101;
+            cells[2, 17] = "{\"100201\": 7}";
+            DataTests.WriteWorkbook(path, "基础数据", cells);
+            fixture.Run($"dialog {path}", "click 270 88", "frames 1");
+            var hiyori = ApiController.Session.OpponentConfig.Characters.Single(c => c.unit_id == 100101);
+            Assert.Equal((3L, "789111"), (hiyori.level, hiyori.equip));
+            Assert.Equal(7, ApiController.Session.OpponentConfig.Characters.Single(c => c.unit_id == 100201).love);
+            Assert.Equal(3, (long)fixture.Host.Server.OpponentConfig["Characters"][0]["level"]);
+        }
+        finally
+        {
+            fixture.Run("click 204 88", "click 338 88", "click 397 88", "frames 1");
+        }
+        Assert.Equal((true, false), (menu.buttons[(BuffParamKind.Character, "Self")].state, menu.buttons[(BuffParamKind.Character, "Opponent")].state));
+    }
+
+    [Fact]
+    public void TheDebugPanelDrawsAndTheBackgroundImageIsFollowedToTheDevice()
+    {
+        float y = fixture.InWindow("DebugPanel", ImGui.GetCursorPosY);
+        Assert.True(y > 3 * ImGui.GetTextLineHeight());
+
+        var errors = new List<object>();
+        fixture.Host.LogSource.LogEvent += (level, data) => { if (level == BepInEx.Logging.LogLevel.Error) errors.Add(data); };
+        var image = Path.Combine(DearImGuiInjection.DearImGuiInjection.AssetsFolderPath, "PrincessStudio.png");
+        SixLabors.ImageSharp.ImageExtensions.SaveAsPng(new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(4, 4), image);
+        try
+        {
+            fixture.Run("frames 2");
+        }
+        finally
+        {
+            File.Delete(image);
+            fixture.Run("frames 2");
+        }
+        // With no Direct3D 11 device the texture cannot be made: Unity's queue logs the error.
+        Assert.NotEmpty(errors);
+    }
+}
