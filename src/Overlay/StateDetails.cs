@@ -24,7 +24,6 @@ internal class StateDetails : Window
     /// <summary>Opens a window for the state, unless one is open for it already.</summary>
     public static void AddDetails(UnitStateInputData state, UnitAbnormalStateChangeData abnormalState)
     {
-        if (state == null && abnormalState == null) return;
         if (PsImGuiOverlay.m_stateDetails.Keys.Any(w => w.m_state == state && w.m_abnormalState == abnormalState)) return;
         PsImGuiOverlay.m_stateDetails[new StateDetails(state, abnormalState)] = true;
     }
