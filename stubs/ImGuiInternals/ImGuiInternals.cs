@@ -17,7 +17,6 @@ namespace ImGuiNET
     {
         public ImRect* NativePtr { get; }
         public ImRectPtr(ImRect* nativePtr) => NativePtr = nativePtr;
-        public static implicit operator ImRectPtr(ImRect* nativePtr) => new(nativePtr);
     }
 
     [Flags]

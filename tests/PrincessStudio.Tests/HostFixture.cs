@@ -16,8 +16,8 @@ public sealed class HostFixture : IDisposable
 {
     public HostFixture()
     {
-        var work = Path.Combine(Path.GetTempPath(), "ps-tests-" + Guid.NewGuid().ToString("N"));
-        Host = new HostApp(work);
+        _work = Path.Combine(Path.GetTempPath(), "ps-tests-" + Guid.NewGuid().ToString("N"));
+        Host = new HostApp(_work);
         Run("cursor on", "frames 2");
         VerticesBeforeLogin = ImGui.GetDrawData().TotalVtxCount;
         Run("login", "frames 3");
@@ -25,6 +25,8 @@ public sealed class HostFixture : IDisposable
         Run("battle sample-battle.txt", "frames 3");
         SampleBattle = BattleDataProcessor.Instance;
     }
+
+    private readonly string _work;
 
     public HostApp Host { get; }
     public int VerticesBeforeLogin { get; }
@@ -52,7 +54,12 @@ public sealed class HostFixture : IDisposable
         return result;
     }
 
-    public void Dispose() => Host.Dispose();
+    public void Dispose()
+    {
+        Host.Dispose();
+        Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+        Directory.Delete(_work, true);
+    }
 }
 
 [CollectionDefinition("host")]
