@@ -34,8 +34,6 @@ public class BattleDataProcessor
     public List<int> EnemyIds { get; } = new();
     public int EnemyUnitid { get; private set; }
     public string EnemyDes { get; private set; } = "";
-    public int EndLogicalFrameCount { get; private set; }
-    public int EndRenderFrameCount { get; private set; }
 
     public List<LogData> ReceivedLogList { get; } = new();
     public bool ScrollToBottom { get; set; }
@@ -115,9 +113,7 @@ public class BattleDataProcessor
         int render = battle.FrameCount;
         var log = new LogData
         {
-            LogType = (int)logType, SourceUnitID = executor, TargetUnitID = target,
-            Value1 = value1, Value2 = value2, Value3 = value3,
-            LogicalFrameCount = logical, RenderFrameCount = render,
+            LogType = (int)logType, SourceUnitID = executor, LogicalFrameCount = logical, RenderFrameCount = render,
         };
         _csvLog.Append($"{(int)logType},{logical},{executor},{target},{value1},{value2},{value3},{render}\n");
         foreach (var open in _openStates.Values)
@@ -170,7 +166,7 @@ public class BattleDataProcessor
                 break;
             case eBattleLogType.WAVE_END_DAMAGE_AMOUNT:
                 log.Description = $"{Utils.CacheSearchName(executor)}: {value1} damage in all";
-                End(logical, render);
+                End();
                 break;
             default:
                 log.Description = $"{Utils.CacheSearchName(executor)} -> {Utils.CacheSearchName(target)}: {value1} {value2} {value3}";
@@ -233,7 +229,7 @@ public class BattleDataProcessor
         float rate = criticalRate / 1000f;
         var data = new PlayerDamageData
         {
-            Source = executor, Target = target, LogicalFrameCount = logical, RenderFrameCount = render,
+            Source = executor, Target = target, LogicalFrameCount = logical,
             DealtDamage = damage, IsCritical = critical != 0, CriticalRate = rate, CriticalDamageRateDoubled = critical == 2,
             CriticalDamage = damage - baseDamage,
             ExpectedDamage = (long)Math.Round(baseDamage * (1 + rate * ((critical == 2 ? 4 : 2) - 1))),
@@ -293,11 +289,9 @@ public class BattleDataProcessor
     /// Ends the battle: states still open end here; abnormal states that never ended last to the
     /// end of the timeline (the time limit in logical frames).
     /// </summary>
-    private void End(int logical, int render)
+    private void End()
     {
         InBattle = false;
-        EndLogicalFrameCount = logical;
-        EndRenderFrameCount = render;
         _openStates.Clear();
         foreach (var state in _openAbnormalStates)
             state.EndLogicalFrameCount = LimitTime * 60;

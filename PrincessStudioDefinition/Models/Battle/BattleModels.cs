@@ -10,10 +10,6 @@ public class LogData
 {
     public int LogType { get; set; }
     public int SourceUnitID { get; set; }
-    public int TargetUnitID { get; set; }
-    public long Value1 { get; set; }
-    public long Value2 { get; set; }
-    public long Value3 { get; set; }
     public int LogicalFrameCount { get; set; }
     public int RenderFrameCount { get; set; }
     public string Description { get; set; }
@@ -102,7 +98,6 @@ public class PlayerDamageData
     public int Source { get; set; }
     public int Target { get; set; }
     public int LogicalFrameCount { get; set; }
-    public int RenderFrameCount { get; set; }
     public long DealtDamage { get; set; }
     public bool IsCritical { get; set; }
     public float CriticalRate { get; set; }
