@@ -22,10 +22,12 @@ namespace Host;
 public sealed class HostApp : IDisposable
 {
     private readonly SoftwareRenderer _renderer;
+    private readonly string _startDir;
 
     public HostApp(string workDir)
     {
         WorkDir = Path.GetFullPath(workDir);
+        _startDir = Directory.GetCurrentDirectory();
         string assets = Path.Combine(WorkDir, "assets");
         CopyDirectory(Path.Combine(AppContext.BaseDirectory, "assets"), assets);
         BuildMasterData(Path.Combine(AppContext.BaseDirectory, "master.sql"), Path.Combine(assets, "master.db"));
@@ -207,8 +209,9 @@ public sealed class HostApp : IDisposable
         Console.WriteLine(text);
     }
 
-    private static string Resolve(string path) =>
-        File.Exists(path) ? path : Path.Combine(AppContext.BaseDirectory, path);
+    /// <summary>A file named by a command: in the work folder, else where the host was started, else beside the host.</summary>
+    private string Resolve(string path) =>
+        new[] { path, Path.Combine(_startDir, path) }.FirstOrDefault(File.Exists) ?? Path.Combine(AppContext.BaseDirectory, path);
 
     private static void CopyDirectory(string from, string to)
     {

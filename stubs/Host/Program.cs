@@ -11,7 +11,18 @@ for (int i = 0; i < args.Length; i++)
 }
 
 using var host = new HostApp(workDir);
-host.RunScript(script != null ? File.ReadLines(script) : ReadStandardInput());
+foreach (var line in script != null ? File.ReadLines(script) : ReadStandardInput())
+{
+    try
+    {
+        if (!host.Execute(line)) break;
+    }
+    catch (Exception e)
+    {
+        // A mistyped command or a missing file is reported, and the host goes on.
+        Console.WriteLine($"error: {line}: {e.Message}");
+    }
+}
 Environment.Exit(0);
 
 static IEnumerable<string> ReadStandardInput()
