@@ -179,7 +179,7 @@ public class BattleDataProcessor
 
     private void ChangeState(int unit, ActionState state, int skillId, int logical, int render)
     {
-        var states = AllUnitStateInputDic.TryGetValue(unit, out var list) ? list : AllUnitStateInputDic[unit] = new();
+        var states = ListOf(AllUnitStateInputDic, unit);
 
         SkillExecData skill = null;
         if (state is ActionState.Attack or ActionState.Skill or ActionState.UnionBurst)
@@ -189,7 +189,7 @@ public class BattleDataProcessor
                 SkillID = skillId, Unitid = unit, UnitName = Utils.CacheSearchName(unit),
                 SkillName = Utils.CacheSearchSkillName(skillId), CurrentSkillState = state,
             };
-            (AllUnitSkillExecDic.TryGetValue(unit, out var skills) ? skills : AllUnitSkillExecDic[unit] = new()).Add(skill);
+            ListOf(AllUnitSkillExecDic, unit).Add(skill);
         }
 
         states.Add(_openStates[unit] = new UnitStateInputData
@@ -198,7 +198,7 @@ public class BattleDataProcessor
             StartLogicalFrameCount = logical, StartRenderFrameCount = render,
             EndLogicalFrameCount = logical, EndRenderFrameCount = render,
         });
-        (AllUnitStateChangeDic.TryGetValue(unit, out var changes) ? changes : AllUnitStateChangeDic[unit] = new())
+        ListOf(AllUnitStateChangeDic, unit)
             .Add(new UnitStateChangeData { ChangStateTo = state, SkillId = skillId, CurrentLogicalFrameCount = logical, CurrentRenderFrameCount = render });
     }
 
@@ -239,7 +239,7 @@ public class BattleDataProcessor
 
         if (PlayerIds.Contains(executor))
         {
-            (PlayerUnitDamageDic.TryGetValue(executor, out var list) ? list : PlayerUnitDamageDic[executor] = new()).Add(data);
+            ListOf(PlayerUnitDamageDic, executor).Add(data);
             TotalDealtDamage += damage;
             TotalCriticalDamage += data.CriticalDamage;
             TotalExpectedDamage += data.ExpectedDamage;
@@ -250,7 +250,7 @@ public class BattleDataProcessor
 
     private void SetAbnormal(int unit, eAbnormalState state, bool begins, int logical, int render)
     {
-        var list = AllUnitAbnormalStateInputDic.TryGetValue(unit, out var l) ? l : AllUnitAbnormalStateInputDic[unit] = new();
+        var list = ListOf(AllUnitAbnormalStateInputDic, unit);
         var open = _openAbnormalStates.Find(a => a.UnitId == unit && a.State == state);
         if (begins && open == null)
         {
@@ -270,7 +270,7 @@ public class BattleDataProcessor
 
     private void AddBuff(int unit, BuffParamKind kind, long value, int duration, int logical)
     {
-        (AllUnitBuffDic.TryGetValue(unit, out var list) ? list : AllUnitBuffDic[unit] = new()).Add(new BuffData
+        ListOf(AllUnitBuffDic, unit).Add(new BuffData
         {
             UnitId = unit, Kind = kind, Value = value, StartLogicalFrameCount = logical, EndLogicalFrameCount = logical + duration,
         });
@@ -278,11 +278,15 @@ public class BattleDataProcessor
         if (unit == EnemyUnitid && kind == BuffParamKind.MAGIC_DEF) BossMgcDefChangeDic[logical] = value;
     }
 
+    /// <summary>The unit's list in values, made on its first use.</summary>
+    private static List<T> ListOf<T>(Dictionary<int, List<T>> values, int unit) =>
+        values.TryGetValue(unit, out var list) ? list : values[unit] = new();
+
     private static long Last(Dictionary<int, List<ValueChangeData>> values, int unit) =>
         values.TryGetValue(unit, out var list) && list.Count > 0 ? list[^1].Value : 0;
 
     private static void SetValue(Dictionary<int, List<ValueChangeData>> values, int unit, long value, int logical, int render) =>
-        (values.TryGetValue(unit, out var list) ? list : values[unit] = new())
+        ListOf(values, unit)
             .Add(new ValueChangeData { LogicalFrameCount = logical, RenderFrameCount = render, Value = value });
 
     /// <summary>
