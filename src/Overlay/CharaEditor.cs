@@ -1,3 +1,5 @@
+using DearImGuiInjection;
+using DearImGuiInjection.Backends;
 using Elements;
 using ImGuiNET;
 using PrincessStudio.Overlay.Base;
@@ -41,15 +43,18 @@ public class CharaEditor : Window
     private static readonly string[] HeaderColumn =
         { "Level", "Rarity", "Love", "Promotion", "Equip", "UB Level", "Skill 1 Level", "Skill 2 Level", "EX Skill Level", "Unique Equip Level", "Unique Equip 2 Level" };
 
+    /// <summary>The icons last asked for, so that they are made once for each change.</summary>
+    private static List<(int unitId, eUnitBattlePos unitBattlePos)> RequestedIcons { get; set; } = new();
+
     /// <summary>
     /// The icon grid, then the batch parameters while BatchEdit is on, else the selected unit's
-    /// rows. The icons are the game's unit textures made into views through the D3D11 device; with
-    /// no device none is made, and the grid stays empty.
+    /// rows. The icons are the game's unit textures made into views through the D3D11 device.
     /// </summary>
     protected override void FillInsideWindow()
     {
         var config = menuBar.buttons[(BuffParamKind.Character, "Self")].state ? ApiController.Session.Config : ApiController.Session.OpponentConfig;
         if (config == null) return;
+        LoadIcons(config);
 
         int column = 0;
         foreach (var unit in ShaderResourceViews.ToList())
@@ -70,6 +75,29 @@ public class CharaEditor : Window
                 InputUnit(row, unit, HeaderColumn);
         }
     }
+
+    /// <summary>
+    /// One icon for each character of the config, keyed by its unit id and the battle position of
+    /// the Unit button that is on. The views are made over the game's unit textures on Unity's main
+    /// thread, as BackgroundLoader makes its own, whenever the characters or the position change.
+    /// </summary>
+    private void LoadIcons(UserConfig config)
+    {
+        var position = menuBar.buttons.Where(x => x.Key.Kind == BuffParamKind.Unit && x.Value.state).Select(x => Enum.Parse<eUnitBattlePos>(x.Key.Key)).FirstOrDefault();
+        List<(int unitId, eUnitBattlePos unitBattlePos)> keys = config.Characters.Select(c => (c.unit_id, position)).ToList();
+        if (keys.SequenceEqual(RequestedIcons)) return;
+        RequestedIcons = keys;
+
+        UnityMainThreadDispatcher.Enqueue(() =>
+        {
+            foreach (var icon in ShaderResourceViews.Values) icon.iconTexture?.Dispose();
+            ShaderResourceViews = keys.ToDictionary(key => key, key => ((ShaderResourceView?)CreateIconView(key.unitId), false));
+        });
+    }
+
+    /// <summary>A view of the whole texture, as a view made with no description is.</summary>
+    private static ShaderResourceView CreateIconView(int unitId) =>
+        new(ImGuiDX11Impl._device, new Texture2D(UnitIconTextures.Get(unitId).GetNativeTexturePtr()));
 
     private bool Selectable(KeyValuePair<(int unitId, eUnitBattlePos unitBattlePos), (ShaderResourceView? iconTexture, bool isToggle)> x)
     {

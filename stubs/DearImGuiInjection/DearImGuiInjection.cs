@@ -1,6 +1,6 @@
 // Stand-in for the DearImGuiInjection plug-in: it owns the ImGui context, raises Render once a
 // frame inside NewFrame/Render, shows or hides the cursor, and names the assets folder. Its
-// Direct3D 11 backend has no device here.
+// Direct3D 11 backend hands on the device stand-in (Direct3D11Device.cs).
 namespace DearImGuiInjection
 {
     public static class DearImGuiInjection
@@ -46,7 +46,6 @@ namespace DearImGuiInjection.Backends
 {
     public static class ImGuiDX11Impl
     {
-        // There is no Direct3D 11 here.
-        public static SharpDX.Direct3D11.Device _device;
+        public static SharpDX.Direct3D11.Device _device = Direct3D11Device.Create();
     }
 }

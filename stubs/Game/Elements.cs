@@ -60,6 +60,27 @@ namespace Elements
         public static T Instance { get; set; }
     }
 
+    /// <summary>
+    /// The game's unit icon textures. Their art is missing: each is a blank 64x64 placeholder made
+    /// through the Direct3D 11 device, once a unit.
+    /// </summary>
+    public static class UnitIconTextures
+    {
+        private static readonly Dictionary<int, UnityEngine.Texture2D> Icons = new();
+
+        public static UnityEngine.Texture2D Get(int unitId)
+        {
+            if (Icons.TryGetValue(unitId, out var icon)) return icon;
+            var description = new SharpDX.Direct3D11.Texture2DDescription
+            {
+                Width = 64, Height = 64, MipLevels = 1, ArraySize = 1, Format = SharpDX.DXGI.Format.R8G8B8A8_UNorm,
+                SampleDescription = { Count = 1 }, BindFlags = SharpDX.Direct3D11.BindFlags.ShaderResource,
+            };
+            var texture = new SharpDX.Direct3D11.Texture2D(DearImGuiInjection.Backends.ImGuiDX11Impl._device, description);
+            return Icons[unitId] = new UnityEngine.Texture2D(texture.NativePointer);
+        }
+    }
+
     public class SaveDataManager
     {
         public int MultiTargetConfirm;

@@ -1,6 +1,8 @@
 // Stand-in for the game's Direct3D 11 renderer: rasterises a frame's ImGui draw data in software
 // (textured, vertex-coloured triangles, clip rectangles, alpha blending) into a PNG with ImageSharp.
+// A texture is the font (id 1) or a view of the Direct3D 11 device stand-in, sampled with wrapping.
 using System.Numerics;
+using DearImGuiInjection.Backends;
 using ImGuiNET;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
@@ -35,13 +37,14 @@ public sealed class SoftwareRenderer
                 var cmd = list.CmdBuffer[c];
                 if (cmd.UserCallback != IntPtr.Zero) continue;
                 var clip = cmd.ClipRect - new Vector4(drawData.DisplayPos, drawData.DisplayPos.X, drawData.DisplayPos.Y);
-                bool textured = cmd.TextureId == (IntPtr)1;
+                var texture = (Pixels: _font, Width: _fontWidth, Height: _fontHeight);
+                bool textured = cmd.TextureId == (IntPtr)1 || Direct3D11Device.TryGetPixels(cmd.TextureId, out texture.Width, out texture.Height, out texture.Pixels);
                 for (uint i = 0; i < cmd.ElemCount; i += 3)
                 {
                     var a = vertices[cmd.VtxOffset + indices[cmd.IdxOffset + i]];
                     var b = vertices[cmd.VtxOffset + indices[cmd.IdxOffset + i + 1]];
                     var d = vertices[cmd.VtxOffset + indices[cmd.IdxOffset + i + 2]];
-                    Triangle(pixels, width, height, clip, drawData.DisplayPos, a, b, d, textured);
+                    Triangle(pixels, width, height, clip, drawData.DisplayPos, a, b, d, textured ? texture : null);
                 }
             }
         }
@@ -53,7 +56,7 @@ public sealed class SoftwareRenderer
         image.SaveAsPng(path);
     }
 
-    private void Triangle(Vector4[] pixels, int width, int height, Vector4 clip, Vector2 origin, ImDrawVert a, ImDrawVert b, ImDrawVert c, bool textured)
+    private void Triangle(Vector4[] pixels, int width, int height, Vector4 clip, Vector2 origin, ImDrawVert a, ImDrawVert b, ImDrawVert c, (byte[] Pixels, int Width, int Height)? texture)
     {
         Vector2 p0 = a.pos - origin, p1 = b.pos - origin, p2 = c.pos - origin;
         float area = Edge(p0, p1, p2);
@@ -68,16 +71,18 @@ public sealed class SoftwareRenderer
         {
             for (int x = minX; x < maxX; x++)
             {
-                var p = new Vector2(x + 0.5f, y + 0.5f);
+                // Sampled just off the pixel's centre, so that no shared edge passes through it and
+                // it is drawn by one of the two triangles beside that edge.
+                var p = new Vector2(x + 0.501f, y + 0.503f);
                 float w0 = Edge(p1, p2, p) / area, w1 = Edge(p2, p0, p) / area, w2 = Edge(p0, p1, p) / area;
                 if (w0 < 0 || w1 < 0 || w2 < 0) continue;
                 var color = c0 * w0 + c1 * w1 + c2 * w2;
-                if (textured)
+                if (texture is var (texels, textureWidth, textureHeight))
                 {
                     var uv = a.uv * w0 + b.uv * w1 + c.uv * w2;
-                    int tx = Math.Clamp((int)(uv.X * _fontWidth), 0, _fontWidth - 1), ty = Math.Clamp((int)(uv.Y * _fontHeight), 0, _fontHeight - 1);
-                    int t = (ty * _fontWidth + tx) * 4;
-                    color *= new Vector4(_font[t], _font[t + 1], _font[t + 2], _font[t + 3]) / 255f;
+                    int tx = Math.Min((int)((uv.X - MathF.Floor(uv.X)) * textureWidth), textureWidth - 1), ty = Math.Min((int)((uv.Y - MathF.Floor(uv.Y)) * textureHeight), textureHeight - 1);
+                    int t = (ty * textureWidth + tx) * 4;
+                    color *= new Vector4(texels[t], texels[t + 1], texels[t + 2], texels[t + 3]) / 255f;
                 }
                 ref var dst = ref pixels[y * width + x];
                 dst = new Vector4(Vector3.Lerp(new Vector3(dst.X, dst.Y, dst.Z), new Vector3(color.X, color.Y, color.Z), color.W), 1f);

@@ -34,4 +34,12 @@ namespace UnityEngine
     {
         public static int RoundToInt(float f) => (int)Math.Round(f);
     }
+
+    // Stand-in for UnityEngine.Texture2D: a texture of the game's Direct3D 11 device.
+    public class Texture2D
+    {
+        private readonly IntPtr _native;
+        public Texture2D(IntPtr native) { _native = native; }
+        public IntPtr GetNativeTexturePtr() => _native;
+    }
 }

@@ -283,25 +283,54 @@ public class OverlayTests(HostFixture fixture)
     }
 
     [Fact]
-    public void TheDebugPanelDrawsAndTheBackgroundImageIsFollowedToTheDevice()
+    public void CharaEditorEditsTheClickedUnitAndSavesIt()
+    {
+        var menu = Window<CharaEditor>(PsImGuiWindows.EditCharacter).menuBar;
+        fixture.Run("click 49 9", "frames 3", "click 400 200", "frames 2");
+        try
+        {
+            // The second icon is Yui's: its rows replace the batch parameters.
+            fixture.Run("click 115 114", "frames 1");
+            Assert.False(menu.buttons[(BuffParamKind.Label, "BatchEdit")].state);
+            fixture.Run("click 200 143", "key A ctrl", "text 123", "key Enter", "click 86 88", "frames 1");
+            var level = Assert.Single(fixture.Host.Server.Config["Characters"].AsArray(), c => (long)c["level"] == 123);
+            Assert.Equal(100201, (int)level["unit_id"]);
+        }
+        finally
+        {
+            if (!menu.buttons[(BuffParamKind.Label, "BatchEdit")].state) fixture.Run("click 146 88", "frames 1");
+        }
+    }
+
+    [Fact]
+    public void TheDebugPanelAndTheBackgroundImageDraw()
     {
         float y = fixture.InWindow("DebugPanel", ImGui.GetCursorPosY);
         Assert.True(y > 3 * ImGui.GetTextLineHeight());
 
         var errors = new List<object>();
-        fixture.Host.LogSource.LogEvent += (level, data) => { if (level == BepInEx.Logging.LogLevel.Error) errors.Add(data); };
-        var image = Path.Combine(DearImGuiInjection.DearImGuiInjection.AssetsFolderPath, "PrincessStudio.png");
-        SixLabors.ImageSharp.ImageExtensions.SaveAsPng(new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(4, 4), image);
-        try
+        BepInEx.Logging.ManualLogSource log = fixture.Host.LogSource;
+        void OnLog(BepInEx.Logging.LogLevel level, object data) { if (level == BepInEx.Logging.LogLevel.Error) errors.Add(data); }
+        log.LogEvent += OnLog;
+        try { fixture.Run("frames 2"); }
+        finally { log.LogEvent -= OnLog; }
+        Assert.Empty(errors);
+
+        // The shipped placeholder is 160x90: as high as the work area, as wide as its ratio keeps it.
+        var image = PrincessStudio.Utility.BackgroundLoader.bgImageView.NativePointer;
+        var drawData = ImGui.GetDrawData();
+        var corners = new List<System.Numerics.Vector2>();
+        for (int n = 0; n < drawData.CmdListsCount; n++)
         {
-            fixture.Run("frames 2");
+            var list = drawData.CmdListsRange[n];
+            for (int c = 0; c < list.CmdBuffer.Size; c++)
+                if (list.CmdBuffer[c].TextureId == image)
+                    for (uint i = 0; i < list.CmdBuffer[c].ElemCount; i++)
+                        corners.Add(list.VtxBuffer[(int)(list.CmdBuffer[c].VtxOffset + list.IdxBuffer[(int)(list.CmdBuffer[c].IdxOffset + i)])].pos);
         }
-        finally
-        {
-            File.Delete(image);
-            fixture.Run("frames 2");
-        }
-        // With no Direct3D 11 device the texture cannot be made: Unity's queue logs the error.
-        Assert.NotEmpty(errors);
+        Assert.NotEmpty(corners);
+        var work = ImGui.GetMainViewport().WorkSize;
+        Assert.Equal(work.Y, corners.Max(p => p.Y) - corners.Min(p => p.Y), 2);
+        Assert.Equal(work.Y * 160 / 90, corners.Max(p => p.X) - corners.Min(p => p.X), 2);
     }
 }
