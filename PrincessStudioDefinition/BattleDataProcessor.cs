@@ -59,6 +59,8 @@ public class BattleDataProcessor
     // States and abnormal states not ended yet: they reach the newest entry's frames.
     private readonly Dictionary<int, UnitStateInputData> _openStates = new();
     private readonly List<UnitAbnormalStateChangeData> _openAbnormalStates = new();
+    /// <summary>The abnormal states still in effect: they end later than the newest entry.</summary>
+    public IReadOnlyList<UnitAbnormalStateChangeData> OpenAbnormalStates => _openAbnormalStates;
 
     public long TotalDealtDamage { get; private set; }
     public long TotalCriticalDamage { get; private set; }

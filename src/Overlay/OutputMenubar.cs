@@ -50,6 +50,11 @@ namespace PrincessStudio.Overlay
                         log_type_list.Add(((eBattleLogType)log.LogType).ToString());
                     }
                 }
+                // A filter chosen in another battle stays chosen, and listed, where this log lacks it.
+                if (!unit_list.Contains(filter_unit_id)) unit_list.Add(filter_unit_id);
+                if (!log_type_list.Contains(filter_log_type)) log_type_list.Add(filter_log_type);
+                filter_unit_index = unit_list.IndexOf(filter_unit_id);
+                filter_log_type_index = log_type_list.IndexOf(filter_log_type);
 
                 // Three times the width of "All Units", to leave room for resolved unit names.
                 ImGui.SetNextItemWidth(3 * ImGui.CalcTextSize("All Units").X);

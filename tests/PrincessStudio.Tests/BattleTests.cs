@@ -110,6 +110,26 @@ public class BattleTests(HostFixture fixture)
     }
 
     [Fact]
+    public void ABattleInProgressListsItsRunningStatesInItsOwnUnitOrderWhateverKindsAreOn()
+    {
+        var party = BattleData.BuffBattleStatusY.Instance;
+        BattleDataProcessor.Instance = Sample;
+        party.Update(0);
+        fixture.InRunningBattle("running-battle.txt", () =>
+        {
+            // At frame 150, the newest entry's, Rei's POISON and the boss's STUN from frame 60 run on.
+            party.Update(150);
+            Assert.Equal(new[] { 170101, 100301, 100101 }, party.UnitCtrls.Keys);
+            Assert.Equal("POISON (60-150)", Assert.Single(party.UnitCtrls[100301].BuffList));
+            Assert.Equal("STUN (60-150)", Assert.Single(BattleData.LogBattleStatusY.Instance.UnitCtrls[401010401].BuffList));
+
+            // A kind switched on chooses among the buffs and debuffs; the other rows stay.
+            party.UnitCtrls[100301].Filter = new HashSet<BuffParamKind> { BuffParamKind.ATK };
+            Assert.Single(party.UnitCtrls[100301].BuffListFiltered);
+        });
+    }
+
+    [Fact]
     public void ASecondBattleOpensANewProcessor()
     {
         int before = BattleDataProcessor.Instances.Count;

@@ -1,5 +1,6 @@
 using System.Numerics;
 using Host;
+using Elements.Battle;
 using ImGuiNET;
 using PrincessStudioDefinition;
 using Xunit;
@@ -37,6 +38,25 @@ public sealed class HostFixture : IDisposable
     public void Run(params string[] commands) => Host.RunScript(commands);
 
     public static string Data(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);
+
+    /// <summary>
+    /// Plays a battle script that leaves its battle running and runs check; then the battle ends,
+    /// and the game's battle and the processor shown before are put back.
+    /// </summary>
+    public void InRunningBattle(string script, Action check)
+    {
+        var before = (BattleDataProcessor.Instance, BattleResourceManager.Instance, BattleHeaderController.Instance);
+        try
+        {
+            Run($"battle {Data(script)}", "frames 1");
+            check();
+        }
+        finally
+        {
+            BattleResourceManager.Instance.BattleManager.BattleLog.AddLog(Elements.eBattleLogType.WAVE_END_DAMAGE_AMOUNT, 0, 0, 0, 0, 0);
+            (BattleDataProcessor.Instance, BattleResourceManager.Instance, BattleHeaderController.Instance) = before;
+        }
+    }
 
     /// <summary>Runs fn inside the named window (appended to, as ImGui allows) during the next frame.</summary>
     public T InWindow<T>(string window, Func<T> fn)

@@ -96,6 +96,25 @@ public class OverlayTests(HostFixture fixture)
     }
 
     [Fact]
+    public void OutputKeepsItsFilterThroughABattleWhoseLogLacksIt()
+    {
+        BattleDataProcessor.Instance = fixture.SampleBattle;
+        var menu = (OutputMenubar)Window<Output>(PsImGuiWindows.Output).menuBar;
+        // Matsuri, the fifth unit to log in the sample battle.
+        fixture.Run("click 49 9", "frames 3", "click 1221 601", "frames 2", "click 99 621", "frames 2", "click 60 729", "frames 2");
+        Assert.Equal((5, "100501"), (menu.filter_unit_index, menu.filter_unit_id));
+        try
+        {
+            // Its log names Hiyori and the boss only: Matsuri is listed after them, still chosen.
+            fixture.InRunningBattle("running-battle.txt", () => Assert.Equal((3, "100501"), (menu.filter_unit_index, menu.filter_unit_id)));
+        }
+        finally
+        {
+            (menu.filter_unit_index, menu.filter_unit_id) = (0, "All Units");
+        }
+    }
+
+    [Fact]
     public void AutoUBGuiAddsTimelinesAndTimesAndStartsAndRuns()
     {
         fixture.Run("click 49 9", "frames 3");

@@ -16,11 +16,12 @@ public class UnitStatus
     public Label Tp { get; } = new();
     public Label Hp { get; } = new();
     public List<object> BuffList { get; } = new();
-    /// <summary>The kinds the panel's menu bar has on; with none on, every entry shows.</summary>
+    /// <summary>The kinds the panel's menu bar has on: the buffs and debuffs shown; with none on, all show.</summary>
     public HashSet<BuffParamKind> Filter { get; set; } = new();
 
+    /// <summary>The buffs and debuffs of the kinds on, and every other entry.</summary>
     public IEnumerable<object> BuffListFiltered =>
-        Filter.Count == 0 ? BuffList : BuffList.Where(b => b is BuffData buff && Filter.Contains(buff.Kind));
+        Filter.Count == 0 ? BuffList : BuffList.Where(b => b is not BuffData buff || Filter.Contains(buff.Kind));
 }
 
 /// <summary>The statuses of one side's units for one panel kind, as of the last Update.</summary>
@@ -39,13 +40,13 @@ public class BattleStatus
 
     public Dictionary<int, UnitStatus> UnitCtrls { get; } = new();
 
-    /// <summary>Reads the current battle's units at logical frame time.</summary>
+    /// <summary>Reads the current battle's units, in its order, at logical frame time.</summary>
     public void Update(int time)
     {
         var battle = BattleDataProcessor.Instance;
         if (battle == null) return;
         var ids = _party ? battle.PlayerIds : battle.EnemyIds;
-        foreach (var id in UnitCtrls.Keys.Except(ids).ToList()) UnitCtrls.Remove(id);
+        if (!UnitCtrls.Keys.SequenceEqual(ids)) UnitCtrls.Clear();
 
         foreach (var id in ids)
         {
@@ -66,7 +67,7 @@ public class BattleStatus
                 case PanelKind.Debuff:
                     status.BuffList.AddRange(buffs.Where(b => b.Value < 0));
                     status.BuffList.AddRange(battle.AllUnitAbnormalStateInputDic.GetValueOrDefault(id)?
-                        .Where(a => a.StartLogicalFrameCount <= time && time < a.EndLogicalFrameCount)
+                        .Where(a => a.StartLogicalFrameCount <= time && (time < a.EndLogicalFrameCount || battle.OpenAbnormalStates.Contains(a)))
                         .Select(a => $"{a.GetDescription()} ({a.StartLogicalFrameCount}-{a.EndLogicalFrameCount})") ?? Enumerable.Empty<string>());
                     break;
                 case PanelKind.AttackPattern:
