@@ -66,10 +66,15 @@ public class BattleDataProcessor
     public long TotalCriticalDamage { get; private set; }
     public long TotalExpectedDamage { get; private set; }
 
-    /// <summary>UB times of the party's five units (PlayerIds order) and the boss, in logical frames.</summary>
-    public List<List<float>> UbTimes { get; } = Enumerable.Range(0, 6).Select(_ => new List<float>()).ToList();
-    /// <summary>The same UBs in render frames.</summary>
-    public List<List<float>> UbTimesReal { get; } = Enumerable.Range(0, 6).Select(_ => new List<float>()).ToList();
+    private readonly List<List<float>> _ubTimes = Enumerable.Range(0, 6).Select(_ => new List<float>()).ToList();
+    private readonly List<List<float>> _ubTimesReal = Enumerable.Range(0, 6).Select(_ => new List<float>()).ToList();
+    /// <summary>
+    /// UB times of the party's five units (PlayerIds order) and the boss, in logical frames: a copy,
+    /// which the caller may keep and change.
+    /// </summary>
+    public List<List<float>> UbTimes => _ubTimes.Select(times => times.ToList()).ToList();
+    /// <summary>The same UBs in render frames, a copy too.</summary>
+    public List<List<float>> UbTimesReal => _ubTimesReal.Select(times => times.ToList()).ToList();
 
     /// <summary>Called for each entry the game logs; opens a battle when none runs.</summary>
     public static void OnBattleLog(BattleManager battle, eBattleLogType logType, long executorId, long targetId, long value1, long value2, long value3)
@@ -157,8 +162,8 @@ public class BattleDataProcessor
                 int column = PlayerIds.IndexOf(executor);
                 if (column >= 0)
                 {
-                    UbTimes[column].Add(logical);
-                    UbTimesReal[column].Add(render);
+                    _ubTimes[column].Add(logical);
+                    _ubTimesReal[column].Add(render);
                 }
                 log.Description = $"{Utils.CacheSearchName(executor)}: UB";
                 break;

@@ -117,7 +117,7 @@ namespace PrincessStudio.Overlay
 		void OnClickNew()
 		{
 			TimeLineData.Add(new GuildTimelineData(6));
-			SelectedTimeLine++;
+			SelectedTimeLine = TimeLineData.Count - 1;
 			SaveTimeLines();
 		}
 

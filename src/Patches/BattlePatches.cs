@@ -16,14 +16,15 @@ internal static class BattleLogPatch
 
 /// <summary>
 /// While AutoUB is on, asks the game each frame for the selected timeline's UBs whose time has
-/// come: column i is the party's unit i; the boss's column is not requested. FrameType 0 times are
-/// logical frames, 1 render frames; UBs due in the same frame go in the order of their times.
+/// come, each once, whatever the order its column holds them in: column i is the party's unit i;
+/// the boss's column is not requested. FrameType 0 times are logical frames, 1 render frames; UBs
+/// due in the same frame go in the order of their times.
 /// </summary>
 [HarmonyPatch(typeof(BattleManager), nameof(BattleManager.Update))]
 internal static class AutoUBPatch
 {
     private static BattleManager s_battle;
-    private static int[] s_requested = new int[5];
+    private static HashSet<(int Column, int Index)> s_requested = new();
 
     private static void Postfix(BattleManager __instance)
     {
@@ -31,7 +32,7 @@ internal static class AutoUBPatch
         if (__instance != s_battle)
         {
             s_battle = __instance;
-            s_requested = new int[5];
+            s_requested = new();
         }
 
         var timelines = BattleConfigurations.TimeLineDataValues.Get();
@@ -43,13 +44,11 @@ internal static class AutoUBPatch
 
         var due = new List<(float Time, int Column)>();
         for (int column = 0; column < Math.Min(5, Math.Min(times.Count, __instance.UnitList.Count)); column++)
-            for (int i = s_requested[column]; i < times[column].Count && (int)times[column][i] <= frame; i++)
-                due.Add((times[column][i], column));
+            for (int i = 0; i < times[column].Count; i++)
+                if ((int)times[column][i] <= frame && s_requested.Add((column, i)))
+                    due.Add((times[column][i], column));
 
         foreach (var (_, column) in due.OrderBy(ub => ub.Time))
-        {
-            s_requested[column]++;
             __instance.RequestUnionBurst(__instance.UnitList[column].UnitId);
-        }
     }
 }

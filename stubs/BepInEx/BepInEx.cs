@@ -94,11 +94,16 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, string description)
             : base(file, definition, typeof(T), defaultValue, description) { _value = defaultValue; }
 
-        /// <summary>Setting a value writes the .cfg file when SaveOnConfigSet is on.</summary>
+        /// <summary>Setting another value writes the .cfg file when SaveOnConfigSet is on; the same one writes nothing.</summary>
         public T Value
         {
             get => _value;
-            set { _value = value; ConfigFile.OnSettingChanged(); }
+            set
+            {
+                if (EqualityComparer<T>.Default.Equals(_value, value)) return;
+                _value = value;
+                ConfigFile.OnSettingChanged();
+            }
         }
 
         public override object BoxedValue { get => Value; set => Value = (T)value; }
@@ -121,7 +126,7 @@ namespace BepInEx.Configuration
 
     /// <summary>
     /// A BepInEx .cfg file: [Section] headers and "Key = Value" lines. Values read at start are
-    /// applied when their entry is bound; every set writes the whole file again.
+    /// applied when their entry is bound; every set of another value writes the whole file again.
     /// </summary>
     public class ConfigFile
     {

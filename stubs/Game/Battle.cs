@@ -107,6 +107,7 @@ namespace Elements.Battle
         public void RetireBattle()
         {
             Retired = true;
+            GameRequests.Add("retire");
             GameState = eBattleGameState.WAVE_END;
         }
     }

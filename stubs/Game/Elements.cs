@@ -1,7 +1,14 @@
 // Stand-in for the game's own types that the plug-in calls outside the battle (Elements, _Elements,
 // Localization). Plain: fields and properties the host sets, methods that only record what they
-// were asked.
+// were asked and tell the host of it (GameRequests), and blank unit icons.
 using Il2CppAction = Il2CppSystem.Action;
+
+/// <summary>Not the game's: each request the game stand-in receives, told to the host, which prints it.</summary>
+public static class GameRequests
+{
+    public static event Action<string> Received;
+    internal static void Add(string request) => Received?.Invoke(request);
+}
 
 public static class Localization
 {
@@ -99,19 +106,28 @@ namespace Elements
             (BeforeViewId, CurrentViewId) = (CurrentViewId, viewId);
         }
 
+        /// <summary>Kept for Unity, which runs the callback after that many frames (the host does).</summary>
         public void delayCallback(int frames, Il2CppAction callback) => DelayedCallbacks.Add((frames, callback));
     }
 
     public static class ClanBattleUtil
     {
         public static int BattleStartRequests;
-        public static void onBattleStartButton() => BattleStartRequests++;
+        public static void onBattleStartButton()
+        {
+            BattleStartRequests++;
+            GameRequests.Add("clan battle start");
+        }
     }
 
     public static class TalentQuestUtility
     {
         public static List<int> BattleStartRequests { get; } = new();
-        public static void requestBattleStart(int questId, Il2CppAction callback) => BattleStartRequests.Add(questId);
+        public static void requestBattleStart(int questId, Il2CppAction callback)
+        {
+            BattleStartRequests.Add(questId);
+            GameRequests.Add($"talent quest start {questId}");
+        }
     }
 
     public class TalentLevelInfo

@@ -4,7 +4,8 @@
 // this machine. Commands, one a line:
 //   frames N | mouse X Y | click X Y [left|right|double] | drag X1 Y1 X2 Y2 [left|right]
 //   wheel N [ctrl] | key NAME [ctrl|shift] | text STRING | cursor on|off | login | battle FILE
-//   dialog PATH|cancel | shot FILE.png | quit
+//   view VIEW [BEFORE_VIEW] [QUEST_ID] | dialog PATH|cancel | shot FILE.png | quit
+// Each request the game receives (a clan battle start, a talent quest start, a retire) is printed.
 using System.Numerics;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -56,6 +57,7 @@ public sealed class HostApp : IDisposable
         _renderer = new SoftwareRenderer(font, width, height);
 
         // As BepInEx does: the log and the config, then Load. Unity logs a queued callback's exception.
+        GameRequests.Received += request => Print($"game: {request}");
         LogSource = new ManualLogSource("PrincessStudio");
         UnityMainThreadDispatcher.ExceptionLogger = e => LogSource.LogError(e);
         Plugin = new Plugin { Log = LogSource, Config = new ConfigFile(ConfigPath, true) };
@@ -69,9 +71,15 @@ public sealed class HostApp : IDisposable
     public Plugin Plugin { get; }
     public List<string> Output { get; } = new();
 
-    /// <summary>One frame: Unity's queue, then the injected render between NewFrame and Render.</summary>
+    /// <summary>One frame: the game's delayed callbacks and Unity's queue, then the injected render between NewFrame and Render.</summary>
     public void Frame()
     {
+        // As Unity does, a delayed callback runs once its frames have passed.
+        var callbacks = ManagerSingleton<ViewManager>.Instance.DelayedCallbacks;
+        var due = callbacks.Where(c => c.Frames <= 1).ToList();
+        callbacks.RemoveAll(c => c.Frames <= 1);
+        for (int i = 0; i < callbacks.Count; i++) callbacks[i] = (callbacks[i].Frames - 1, callbacks[i].Callback);
+        due.ForEach(c => c.Callback.Invoke());
         UnityMainThreadDispatcher.RunQueued();
         ImGui.GetIO().DeltaTime = 1f / 60f;
         ImGui.NewFrame();
@@ -171,6 +179,12 @@ public sealed class HostApp : IDisposable
             case "battle":
                 var battle = BattlePlayer.Play(Resolve(Word(1)));
                 Print($"battle: seed {battle.RandomSeed}, {battle.BattleLog.Count} log entries, {battle.FrameCount} render frames");
+                Frame();
+                break;
+            case "view":
+                var view = ManagerSingleton<ViewManager>.Instance;
+                (view.CurrentViewId, view.BeforeViewId) = (Enum.Parse<eViewId>(Word(1)), Enum.Parse<eViewId>(Word(2, "NONE")));
+                _Elements._TalentQuestUtility.QuestId = int.Parse(Word(3, "0"));
                 Frame();
                 break;
             case "dialog":

@@ -147,7 +147,8 @@ public class BattleTests(HostFixture fixture)
     {
         var timelines = BattleConfigurations.TimeLineDataValues.Get();
         var timeline = new GuildTimelineData(6) { TimeLineName = "auto", FrameType = frameType };
-        timeline.PlayerGroupData.UBExecTimeData[0].AddRange(new[] { 120f, 200f });
+        // Column 0 holds its times falling, as a sheet in seconds imports them.
+        timeline.PlayerGroupData.UBExecTimeData[0].AddRange(new[] { 200f, 120f });
         timeline.PlayerGroupData.UBExecTimeData[1].Add(120.01f);
         timeline.PlayerGroupData.UBExecTimeData[5].Add(30f);
         timelines.Add(timeline);

@@ -119,8 +119,10 @@ public class OverlayTests(HostFixture fixture)
     {
         fixture.Run("click 49 9", "frames 3");
         var menu = (AutoUB_GUIMenubar)Window<AutoUB_GUI>(PsImGuiWindows.AutoUBGUI).menuBar;
+        // With the first of two timelines or more selected, New adds one and selects it.
+        fixture.Run("click 1381 47", "frames 2");
         int count = BattleConfigurations.TimeLineDataValues.Get().Count;
-        BattleConfigurations.AutoUB_GUISelectedIndexValue.Set(count - 1);
+        BattleConfigurations.AutoUB_GUISelectedIndexValue.Set(0);
 
         fixture.Run("click 1381 47", "frames 2");
         Assert.Equal(count + 1, BattleConfigurations.TimeLineDataValues.Get().Count);
@@ -142,15 +144,17 @@ public class OverlayTests(HostFixture fixture)
         fixture.Run("dialog cancel", "click 1429 47", "frames 2");
         Assert.Equal(count + 2, BattleConfigurations.TimeLineDataValues.Get().Count);
         Assert.Null(menu.messages);
-        fixture.Run("click 1334 47", "frames 1", "click 1334 47", "frames 1");
-        Assert.Equal(count, BattleConfigurations.TimeLineDataValues.Get().Count);
+        fixture.Run("click 1334 47", "frames 1", "click 1334 47", "frames 1", "click 1334 47", "frames 1");
+        Assert.Equal(count - 1, BattleConfigurations.TimeLineDataValues.Get().Count);
 
-        ManagerSingleton<ViewManager>.Instance.CurrentViewId = eViewId.CLAN_BATTLE_BATTLE_MAP;
+        // From the clan battle top, Run goes back to the battle map and starts two frames later.
         int starts = ClanBattleUtil.BattleStartRequests;
-        fixture.Run("click 1477 47", "frames 2");
+        fixture.Run("view CLAN_BATTLE_TOP CLAN_BATTLE_BATTLE_MAP", "click 1477 47", "frames 3");
         Assert.Equal(starts + 1, ClanBattleUtil.BattleStartRequests);
+        Assert.Equal("game: clan battle start", fixture.Host.Output[^1]);
+        Assert.Equal(eViewId.CLAN_BATTLE_BATTLE_MAP, ManagerSingleton<ViewManager>.Instance.CurrentViewId);
         Assert.Equal(1, ManagerSingleton<SaveDataManager>.Instance.MultiTargetConfirm);
-        ManagerSingleton<ViewManager>.Instance.CurrentViewId = eViewId.MYPAGE;
+        fixture.Run("view MYPAGE");
 
         var battle = BattleResourceManager.Instance.BattleManager;
         battle.GameState = eBattleGameState.WAVE_IN_PROGRESS;
@@ -211,6 +215,10 @@ public class OverlayTests(HostFixture fixture)
             // Hiyori's and Rei's UBs at logical frame 1320 are ranked by their render frames.
             Assert.Equal(new List<float> { 300, 1320 }, saved.PlayerGroupData.UBExecTimeData[0]);
             Assert.Equal(new List<float> { 420, 1320.01f }, saved.PlayerGroupData.UBExecTimeData[2]);
+
+            // Saved in real frames, then a UB removed from it in AutoUB_GUI: the battle keeps its own.
+            fixture.Run("click 40 52 right", "frames 2", "click 60 58", "frames 3", "click 655 449", "frames 1", "key Enter", "frames 2", "click 1495 114 right", "frames 2");
+            Assert.Equal(new List<float> { 1770 }, BattleConfigurations.TimeLineDataValues.Get()[count + 1].PlayerGroupData.UBExecTimeData[0]);
 
             int visualizers = PsImGuiOverlay.m_battleVisualizers.Count;
             fixture.Run("click 40 52 right", "frames 2", "click 60 75", "frames 2");
