@@ -11,8 +11,9 @@ namespace PrincessStudioDefinition;
 
 /// <summary>
 /// One battle, derived from the game's battle-log entries as they arrive and from the battle's
-/// state read at that moment. An entry that arrives while no battle runs opens the next one;
-/// WAVE_END_DAMAGE_AMOUNT ends it. Instances[0] is the empty one the overlay starts with.
+/// state read at that moment. An entry that arrives while no battle runs, or from another battle
+/// (after a retire, say), opens the next one; WAVE_END_DAMAGE_AMOUNT ends it. Instances[0] is the
+/// empty one the overlay starts with.
 /// </summary>
 public class BattleDataProcessor
 {
@@ -76,11 +77,15 @@ public class BattleDataProcessor
     /// <summary>The same UBs in render frames, a copy too.</summary>
     public List<List<float>> UbTimesReal => _ubTimesReal.Select(times => times.ToList()).ToList();
 
-    /// <summary>Called for each entry the game logs; opens a battle when none runs.</summary>
+    /// <summary>
+    /// Called for each entry the game logs; opens a battle when none runs or the entry is another
+    /// battle's, which ends the one before where its log stopped.
+    /// </summary>
     public static void OnBattleLog(BattleManager battle, eBattleLogType logType, long executorId, long targetId, long value1, long value2, long value3)
     {
-        if (Instance == null || !Instance.InBattle)
+        if (Instance == null || !Instance.InBattle || Instance._battle != battle)
         {
+            Instance?.End();
             Instance = new BattleDataProcessor();
             Instance.Open(battle);
             Instances.Add(Instance);
@@ -95,8 +100,11 @@ public class BattleDataProcessor
     public static int LogicalFrameOf(BattleManager battle) =>
         Mathf.RoundToInt((int.Parse(Localization.dictionary["time_limit"][0]) - battle.TimeLimit) * 60);
 
+    private BattleManager _battle;
+
     private void Open(BattleManager battle)
     {
+        _battle = battle;
         InBattle = true;
         Timestamp = DateTime.UtcNow;
         RandomSeed = battle.RandomSeed;

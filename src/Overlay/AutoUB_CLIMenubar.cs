@@ -32,11 +32,11 @@ internal class AutoUB_CLIMenubar : MenuBar
 
     void OnClickSave()
     {
-        // The result text shows in the GUI window's menubar; the lookup and casts throw if that
-        // window is missing or of another type.
+        // The result text shows in the GUI window's message box, reopened as Import does; the
+        // lookup and casts throw if that window is missing or of another type.
         var menu = (AutoUB_GUIMenubar)((AutoUB_GUI)PsImGuiOverlay.m_windows[PsImGuiWindows.AutoUBGUI]).menuBar;
         if (menu != null)
-            menu.messages = SaveAsm();
+            (menu.messages, menu.m_open) = (SaveAsm(), true);
     }
 
     static string SaveAsm()

@@ -331,9 +331,9 @@ namespace PrincessStudio.Overlay
                                  .ToDictionary(g => g.Key, g => g.Select(t => (float)t.Item2).ToList());
 
             // A unit with no matching rows gets an empty list, so slots stay aligned with
-            // characters. One extra empty slot is always appended.
+            // characters. Empty slots follow up to six, the boss's last, as AutoUB_GUI reads them.
             timeline.PlayerGroupData.UBExecTimeData = characters.Select(c => frames.TryGetValue(c, out var frame) ? frame : new()).ToList();
-            timeline.PlayerGroupData.UBExecTimeData.Add(new());
+            do timeline.PlayerGroupData.UBExecTimeData.Add(new()); while (timeline.PlayerGroupData.UBExecTimeData.Count < 6);
             // 1 is the same FrameType the real-frame save uses; the logic save uses 0.
             timeline.FrameType = 1;
             timeline.TimeLineName = name;

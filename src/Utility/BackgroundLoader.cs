@@ -101,8 +101,11 @@ internal class BackgroundLoader
     {
         using (FileStream stream = File.OpenRead(filePath))
         {
-            // The image is fully decoded before the stream closes.
-            return Image.Load<Rgba32>(stream);
+            // The image is fully decoded before the stream closes, into one contiguous pixel
+            // buffer, which ImageSharp would otherwise split past about 4 MiB.
+            var configuration = Configuration.Default.Clone();
+            configuration.PreferContiguousImageBuffers = true;
+            return Image.Load<Rgba32>(configuration, stream);
         }
     }
 
@@ -127,8 +130,9 @@ internal class BackgroundLoader
         };
 
         var memoryGroup = icon.GetPixelMemoryGroup();
-        // Only the first pixel buffer is uploaded, so it must hold all Width*Height pixels; row
-        // pitch is 4 bytes per Rgba32 pixel, e.g. 512 wide gives 2048.
+        // Only the first pixel buffer is uploaded, so it must hold all Width*Height pixels, as
+        // LoadIcon's contiguous buffers do; row pitch is 4 bytes per Rgba32 pixel, e.g. 512 wide
+        // gives 2048.
         var dataBox = new SharpDX.DataRectangle(SharpDX.DataStream.Create(memoryGroup[0].ToArray(), true, true).DataPointer, icon.Width * 4);
 
         return new Texture2D(device, texDesc, new[] { dataBox });

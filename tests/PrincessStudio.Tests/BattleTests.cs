@@ -130,7 +130,7 @@ public class BattleTests(HostFixture fixture)
     }
 
     [Fact]
-    public void ASecondBattleOpensANewProcessor()
+    public void ASecondBattleOpensANewProcessorAfterAnEndOrARetire()
     {
         int before = BattleDataProcessor.Instances.Count;
         fixture.Run($"battle {HostFixture.Data("autoub-battle.txt")}");
@@ -138,6 +138,23 @@ public class BattleTests(HostFixture fixture)
         Assert.NotSame(Sample, BattleDataProcessor.Instance);
         Assert.Equal(558, Sample.ReceivedLogList.Count);
         Assert.Equal(new[] { 100101, 100201 }, BattleDataProcessor.Instance.PlayerIds);
+
+        // Battle B, retired with AutoUB_GUI's Retire, logs no end: the next battle's log ends it.
+        fixture.Run($"battle {HostFixture.Data("running-battle.txt")}", "click 49 9", "frames 3", "click 1524 47", "frames 2");
+        Assert.Equal("game: retire", fixture.Host.Output[^1]);
+        var retired = BattleDataProcessor.Instance;
+        fixture.Run($"battle {HostFixture.Data("autoub-battle.txt")}");
+        Assert.Equal(before + 3, BattleDataProcessor.Instances.Count);
+        Assert.Equal((false, 4, 5400), (retired.InBattle, retired.ReceivedLogList.Count, retired.AllUnitAbnormalStateInputDic[100301][0].EndLogicalFrameCount));
+        Assert.Equal(new[] { 100101, 100201 }, BattleDataProcessor.Instance.PlayerIds);
+        Assert.Equal(2, BattleDataProcessor.Instance.ReceivedLogList.Count);
+
+        // Saved from its CSV log, the three-unit battle gives AutoUB_GUI the six lists it draws.
+        BattleDataProcessor.Instances.Remove(retired);
+        BattleDataProcessor.Instances.Add(retired);
+        int count = BattleConfigurations.TimeLineDataValues.Get().Count;
+        fixture.Run("click 553 9", "frames 2", "click 40 52 right", "frames 2", "click 60 92", "frames 3", "click 731 478", "frames 3", "click 553 9", "frames 2");
+        Assert.Equal(6, BattleConfigurations.TimeLineDataValues.Get()[count].PlayerGroupData.UBExecTimeData.Count);
     }
 
     [Theory]

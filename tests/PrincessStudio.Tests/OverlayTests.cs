@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Text;
 using Elements;
 using Elements.Battle;
+using DearImGuiInjection.Backends;
 using ImGuiNET;
 using PrincessStudio.Overlay;
 using PrincessStudioDefinition;
@@ -11,6 +12,8 @@ using PrincessStudioDefinition.Models.Battle;
 using PrincessStudioDefinition.Models.Battle.UnitCtrl;
 using PrincessStudioDefinition.Models.Overlay.Enum;
 using PrincessStudioDefinition.Utility;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 
 namespace PrincessStudio.Tests;
@@ -196,6 +199,13 @@ public class OverlayTests(HostFixture fixture)
         Assert.False(File.Exists(path));
         var menu = (AutoUB_GUIMenubar)Window<AutoUB_GUI>(PsImGuiWindows.AutoUBGUI).menuBar;
         Assert.Equal($"Asm Save Path Is：{path}\nPlease check it out!", menu.messages);
+        // Closed with its button, at the right of the centred box as wide as its text once it has
+        // settled, the box shows again at the next Save.
+        float width = fixture.InWindow("DebugPanel", () => ImGui.CalcTextSize(menu.messages).X);
+        fixture.Run("frames 10", $"click {800 + (int)width / 2 - 12} 409", "frames 1");
+        Assert.False(menu.m_open);
+        fixture.Run($"dialog {path}", "click 25 621", "frames 1");
+        Assert.True(menu.m_open);
         menu.m_open = false;
         menu.messages = null;
     }
@@ -359,5 +369,19 @@ public class OverlayTests(HostFixture fixture)
         var work = ImGui.GetMainViewport().WorkSize;
         Assert.Equal(work.Y, corners.Max(p => p.Y) - corners.Min(p => p.Y), 2);
         Assert.Equal(work.Y * 160 / 90, corners.Max(p => p.X) - corners.Min(p => p.X), 2);
+
+        // Art of 1920x1080, more than one ImageSharp buffer holds by default, reaches the texture
+        // whole: its bottom row differs from the rest.
+        using (var art = new Image<Rgba32>(1920, 1080, new Rgba32(200, 0, 0)))
+        {
+            for (int x = 0; x < 1920; x++) art[x, 1079] = new Rgba32(0, 0, 200);
+            art.SaveAsPng(Path.Combine(DearImGuiInjection.DearImGuiInjection.AssetsFolderPath, "PrincessStudio.png"));
+        }
+        PrincessStudio.Utility.BackgroundLoader.isBgLoaded = false;
+        fixture.Run("frames 2");
+        Assert.True(Direct3D11Device.TryGetPixels(PrincessStudio.Utility.BackgroundLoader.bgImageView.NativePointer, out int width, out int height, out byte[] pixels));
+        Assert.Equal((1920, 1080), (width, height));
+        Assert.Equal(new byte[] { 0, 0, 200, 255, 0, 0, 200, 255 }, pixels[^8..]);
+        Assert.Equal(new byte[] { 200, 0, 0, 255 }, pixels[^(1920 * 4 + 4)..^(1920 * 4)]);
     }
 }
