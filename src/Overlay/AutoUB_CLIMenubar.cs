@@ -79,6 +79,7 @@ internal class AutoUB_CLIMenubar : MenuBar
             }
         }
 
-        return "Asm Save Path Is：" + path + "\nPlease check it out!";
+        // A cancelled dialog writes nothing and gives no message; else the message names the written file.
+        return result ? "Asm Save Path Is：" + path + "_autoubs.asm\nPlease check it out!" : null;
     }
 }

@@ -133,13 +133,15 @@ namespace PrincessStudio.Overlay
 
 			if (reader == null || name == null) return;
 
-			// Parsing runs on a pool thread; the result text is shown by reopening the modal.
-			messages = await Task.Run(
-				() => ReadAndPostTimeLine(reader, name));
-			m_open = true;
+			// Shift is read here, on the render thread. Parsing runs on a pool thread; the result text
+			// is shown by reopening the modal, on Unity's main thread after the timeline it reports.
+			bool defence = ImGui.IsKeyPressed(ImGui.GetKeyIndex(ImGuiKey.LeftShift));
+			string message = await Task.Run(
+				() => ReadAndPostTimeLine(reader, name, defence));
+			UnityMainThreadDispatcher.Enqueue(() => (messages, m_open) = (message, true));
 		}
 
-		static string ReadAndPostTimeLine(IExcelDataReader reader, string name) {
+		static string ReadAndPostTimeLine(IExcelDataReader reader, string name, bool defence) {
 			try
 			{
 				var errors = new List<string>();
@@ -156,7 +158,7 @@ namespace PrincessStudio.Overlay
 					TimeLineName = data.TimeLineName,
 					FrameType = data.FrameType,
 					//invokeは押し続けたときのみ有効
-					PartyType = ImGui.IsKeyPressed(ImGui.GetKeyIndex(ImGuiKey.LeftShift)) ? Elements.ePartyType.PARTY_DEFENCE.ToString() : Elements.ePartyType.PARTY_CLAN_DEFENCE.ToString(),
+					PartyType = defence ? Elements.ePartyType.PARTY_DEFENCE.ToString() : Elements.ePartyType.PARTY_CLAN_DEFENCE.ToString(),
 					PlayerGroupData = new GuildPlayerGroupData()
 				};
 				info.PlayerGroupData.UBExecTimeData = data.PlayerGroupData.UBExecTimeData;
@@ -175,15 +177,19 @@ namespace PrincessStudio.Overlay
 				}
 
 				// The import normally lands on the blank entry OnClickImport just selected; only
-				// an out-of-range selection appends a new entry instead.
-				if (SelectedTimeLine < 0 || SelectedTimeLine >= TimeLineData.Count)
+				// an out-of-range selection appends a new entry instead. The list the overlay draws
+				// changes on Unity's main thread.
+				UnityMainThreadDispatcher.Enqueue(() =>
 				{
-					TimeLineData.Add(info);
-					SelectedTimeLine = TimeLineData.Count - 1;
-				}
-				else TimeLineData[SelectedTimeLine] = info;
+					if (SelectedTimeLine < 0 || SelectedTimeLine >= TimeLineData.Count)
+					{
+						TimeLineData.Add(info);
+						SelectedTimeLine = TimeLineData.Count - 1;
+					}
+					else TimeLineData[SelectedTimeLine] = info;
 
-				SaveTimeLines();
+					SaveTimeLines();
+				});
 				return $"Success!";
 			}
 			catch (Exception e) {

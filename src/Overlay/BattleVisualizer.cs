@@ -240,10 +240,9 @@ namespace PrincessStudio.Overlay
                             string UBLabelId = $"{BattleData.StateLabels[unitStateInputData.Type]}UBLabel##{unitStateInputData.SkillID}{unitStateInputData.StartRenderFrameCount}{unitStateInputData.EndRenderFrameCount}";
                             if (ImGuiExtensions.ItemAdd(topBGRect, ImGui.GetID(UBLabelId)))
                             {
-                                // currentIsHovered is reassigned from the label's hover test. This
-                                // last value is the one stored in IsHoveredDict for the unit
-                                // state.
-                                currentIsHovered = ImGui.IsItemHovered() && !anyHovered;
+                                // A hovered label counts as the bar hovered: the value stored in
+                                // IsHoveredDict for the unit state covers both.
+                                currentIsHovered |= ImGui.IsItemHovered() && !anyHovered;
                                 anyHovered |= currentIsHovered;
 
                                 pressed = false;
@@ -627,7 +626,7 @@ namespace PrincessStudio.Overlay
                                 pDraw.AddLine(line2Pos, line2Pos + new Vector2(-5, 5), ImGui.ColorConvertFloat4ToU32(lineColor.Value));
                                 pDraw.AddLine(line2Pos, line2Pos + new Vector2(-5, -5), ImGui.ColorConvertFloat4ToU32(lineColor.Value));
                                 // Draw time indicator.
-                                string input = $"Time: {rulerTime} ms, Start Frame: {(RangeSelectionStart - contentCursorStart.X) / TimelineScale}, End Frame: {(ImGui.GetMousePos().X - contentCursorStart.X) / TimelineScale}";
+                                string input = $"Time: {rulerTime} s, Start Frame: {(RangeSelectionStart - contentCursorStart.X) / TimelineScale}, End Frame: {(ImGui.GetMousePos().X - contentCursorStart.X) / TimelineScale}";
                                 // The frame values in the label undo the bar mapping: the screen x
                                 // minus the content origin, divided by TimelineScale.
                                 var textSize = ImGui.CalcTextSize(input);

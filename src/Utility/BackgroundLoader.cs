@@ -41,10 +41,11 @@ internal class BackgroundLoader
         if (!File.Exists(imagePath)) return;
 
         // The D3D11 view is created on the Unity main thread, and isBgLoaded turns true only
-        // inside that callback.
+        // inside that callback; callbacks queued by the frames before it ran make no other view.
         if (!isBgLoaded)
             UnityMainThreadDispatcher.Enqueue(() =>
             {
+                if (isBgLoaded) return;
                 bgImageView = CreateResViewFromFile(ImGuiDX11Impl._device, imagePath);
                 isBgLoaded = true;
             });
@@ -132,8 +133,9 @@ internal class BackgroundLoader
         var memoryGroup = icon.GetPixelMemoryGroup();
         // Only the first pixel buffer is uploaded, so it must hold all Width*Height pixels, as
         // LoadIcon's contiguous buffers do; row pitch is 4 bytes per Rgba32 pixel, e.g. 512 wide
-        // gives 2048.
-        var dataBox = new SharpDX.DataRectangle(SharpDX.DataStream.Create(memoryGroup[0].ToArray(), true, true).DataPointer, icon.Width * 4);
+        // gives 2048. The texture copies the pixels when it is made, so the pinned stream goes after.
+        using var pixels = SharpDX.DataStream.Create(memoryGroup[0].ToArray(), true, true);
+        var dataBox = new SharpDX.DataRectangle(pixels.DataPointer, icon.Width * 4);
 
         return new Texture2D(device, texDesc, new[] { dataBox });
     }

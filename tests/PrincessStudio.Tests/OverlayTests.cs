@@ -55,6 +55,10 @@ public class OverlayTests(HostFixture fixture)
         Assert.Contains(visualizer.IsHoveredDict, h => h.Value && h.Key is UnitStateInputData { UnitId: 100101, StartLogicalFrameCount: 20 });
         fixture.Run("click 40 87");
         Assert.Equal(details + 1, PsImGuiOverlay.m_stateDetails.Count);
+        // Yui's first UB, a bar of one pixel under its label: hovering the bar shows its tooltip too.
+        var ub = fixture.SampleBattle.AllUnitStateInputDic[100201].First(s => BattleData.StateLabels[s.Type] == "UB");
+        fixture.Run($"mouse {ub.StartLogicalFrameCount} 147");
+        Assert.True(visualizer.IsHoveredDict[ub]);
 
         fixture.Run("click 5 65");
         Assert.True(visualizer.IsOpenDict["Hiyori [100101]"]);
@@ -175,6 +179,9 @@ public class OverlayTests(HostFixture fixture)
             { { "Name", "imported", "FrameType", 0 }, { "Unit_1", "Unit_2", "", "" }, { 100101, 100201, "", "" }, { 80.5, 1500, "", "" } });
 
         fixture.Run($"dialog {path}", "click 1429 47");
+        // Parsed on a pool thread, the timeline and its message wait for a frame of Unity's main thread.
+        Thread.Sleep(500);
+        Assert.Null(menu.messages);
         for (int i = 0; i < 200 && menu.messages == null; i++) fixture.Run("frames 1");
         Assert.Equal("Success!", menu.messages);
         var imported = BattleConfigurations.TimeLineDataValues.Get()[BattleConfigurations.AutoUB_GUISelectedIndexValue.Get()];
@@ -198,7 +205,7 @@ public class OverlayTests(HostFixture fixture)
         Assert.Equal(EXCELHelper.DGBVSABFBF(Encoding.UTF8.GetBytes("ub(1, 300)"), "PrincessStudio"), File.ReadAllBytes(path + "_autoubs.asm"));
         Assert.False(File.Exists(path));
         var menu = (AutoUB_GUIMenubar)Window<AutoUB_GUI>(PsImGuiWindows.AutoUBGUI).menuBar;
-        Assert.Equal($"Asm Save Path Is：{path}\nPlease check it out!", menu.messages);
+        Assert.Equal($"Asm Save Path Is：{path}_autoubs.asm\nPlease check it out!", menu.messages);
         // Closed with its button, at the right of the centred box as wide as its text once it has
         // settled, the box shows again at the next Save.
         float width = fixture.InWindow("DebugPanel", () => ImGui.CalcTextSize(menu.messages).X);
