@@ -95,7 +95,7 @@ public static class EXCELHelper
     }
 
     /// <summary>The timeline sheet back into a timeline; null, with the reasons in errors, when it is none.</summary>
-    public static GuildTimelineData ReadExcel_3(IExcelDataReader reader, string name, List<string> errors)
+    public static GuildTimelineData ReadExcel(IExcelDataReader reader, string name, List<string> errors)
     {
         var rows = ReadSheet(reader, TimelineSheet);
         if (rows == null || rows.Count < 3 || Cell(rows, 0, 0) != "Name")
@@ -172,7 +172,7 @@ public static class EXCELHelper
         new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
 
     /// <summary>The .asm file's keyed encoding: each byte XORed with a SHA-256 stream of the key and a block counter.</summary>
-    public static byte[] DGBVSABFBF(byte[] data, string key)
+    public static byte[] Encrypt(byte[] data, string key)
     {
         var result = new byte[data.Length];
         using var sha = SHA256.Create();

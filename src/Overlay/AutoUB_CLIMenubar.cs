@@ -57,8 +57,8 @@ internal class AutoUB_CLIMenubar : MenuBar
             // With no editor, empty text is saved.
             string text = AutoUB_CLI.Editor is null ? string.Empty : AutoUB_CLI.Editor.AllText;
             var bytes = Encoding.UTF8.GetBytes(text);
-            var encrypted = EXCELHelper.DGBVSABFBF(bytes, "PrincessStudio");
-            // Bytes from EXCELHelper.DGBVSABFBF with the string PrincessStudio go beside the
+            var encrypted = EXCELHelper.Encrypt(bytes, "PrincessStudio");
+            // Bytes from EXCELHelper.Encrypt with the string PrincessStudio go beside the
             // chosen name, e.g. a.asm is written as a.asm_autoubs.asm.
             File.WriteAllBytes(path + "_autoubs.asm", encrypted);
 

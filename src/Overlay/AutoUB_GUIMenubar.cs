@@ -145,7 +145,7 @@ namespace PrincessStudio.Overlay
 			try
 			{
 				var errors = new List<string>();
-				GuildTimelineData data = EXCELHelper.ReadExcel_3(reader, name, errors);
+				GuildTimelineData data = EXCELHelper.ReadExcel(reader, name, errors);
 				string txt = ""; foreach (string e in errors) txt += $"\n{e}";
 				// A null result means the sheet could not be read; the collected errors are
 				// returned as the message.

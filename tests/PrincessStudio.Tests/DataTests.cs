@@ -61,7 +61,7 @@ public class DataTests(HostFixture fixture)
 
         using var reader = ExcelReaderFactory.CreateOpenXmlReader(File.OpenRead(Path.Combine(fixture.Host.WorkDir, "round trip.xlsx")));
         var errors = new List<string>();
-        var back = EXCELHelper.ReadExcel_3(reader, "round trip", errors);
+        var back = EXCELHelper.ReadExcel(reader, "round trip", errors);
         Assert.Empty(errors);
         Assert.Equal(sample.UbTimes, back.PlayerGroupData.UBExecTimeData);
         Assert.Equal(("round trip", sample.RandomSeed), (back.TimeLineName, back.RandomSeed));
@@ -75,7 +75,7 @@ public class DataTests(HostFixture fixture)
         using (var reader = ExcelReaderFactory.CreateOpenXmlReader(File.OpenRead(path)))
         {
             var errors = new List<string>();
-            Assert.Null(EXCELHelper.ReadExcel_3(reader, "not-a-timeline", errors));
+            Assert.Null(EXCELHelper.ReadExcel(reader, "not-a-timeline", errors));
             Assert.Single(errors);
         }
 
@@ -83,7 +83,7 @@ public class DataTests(HostFixture fixture)
         using (var reader = ExcelReaderFactory.CreateOpenXmlReader(File.OpenRead(path)))
         {
             var errors = new List<string>();
-            Assert.Null(EXCELHelper.ReadExcel_3(reader, "bad", errors));
+            Assert.Null(EXCELHelper.ReadExcel(reader, "bad", errors));
             Assert.Contains("'soon' is no time", Assert.Single(errors));
         }
     }

@@ -202,7 +202,7 @@ public class OverlayTests(HostFixture fixture)
         var path = Path.Combine(fixture.Host.WorkDir, "cli.asm");
         File.WriteAllText(path, "chosen");
         fixture.Run($"dialog {path}", "click 25 621", "frames 1");
-        Assert.Equal(EXCELHelper.DGBVSABFBF(Encoding.UTF8.GetBytes("ub(1, 300)"), "PrincessStudio"), File.ReadAllBytes(path + "_autoubs.asm"));
+        Assert.Equal(EXCELHelper.Encrypt(Encoding.UTF8.GetBytes("ub(1, 300)"), "PrincessStudio"), File.ReadAllBytes(path + "_autoubs.asm"));
         Assert.False(File.Exists(path));
         var menu = (AutoUB_GUIMenubar)Window<AutoUB_GUI>(PsImGuiWindows.AutoUBGUI).menuBar;
         Assert.Equal($"Asm Save Path Is：{path}_autoubs.asm\nPlease check it out!", menu.messages);
