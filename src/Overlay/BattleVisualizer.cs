@@ -205,10 +205,9 @@ namespace PrincessStudio.Overlay
                             }
                             else if ((barSize.Max.X - barSize.Min.X) > (ellipsisTextSize + 10))
                             {
-                                var measureName = ImGui.CalcTextSize(text);
-                                var starPos = barSize.Min + new Vector2(4, (BarHeight - textSize.Y) * 0.5f);
-                                pDraw.AddText(starPos, ImGui.ColorConvertFloat4ToU32(textColor.Value), text);
-                                pDraw.AddText(starPos + new Vector2(measureName.X, 0), ImGui.ColorConvertFloat4ToU32(textColor.Value), ellipsis);
+                                var startPos = barSize.Min + new Vector2(4, (BarHeight - textSize.Y) * 0.5f);
+                                pDraw.AddText(startPos, ImGui.ColorConvertFloat4ToU32(textColor.Value), text);
+                                pDraw.AddText(startPos + new Vector2(textSize.X, 0), ImGui.ColorConvertFloat4ToU32(textColor.Value), ellipsis);
                             }
                         }
 
@@ -336,9 +335,9 @@ namespace PrincessStudio.Overlay
                 pDraw.AddRectFilled(timelineRect.Min, new Vector2(timelineRect.Max.X, timelineRect.Min.Y + BarHeight), ImGui.ColorConvertFloat4ToU32(new Vector4(0, 0, 0, 0.1f)));
                 pDraw.AddRect(timelineRect.Min - new Vector2(10, 0), new Vector2(timelineRect.Max.X + 10, timelineRect.Min.Y + BarHeight), ImGui.ColorConvertFloat4ToU32(new Vector4(1f, 1f, 1f, 0.4f)));
 
-                // A fixed 90 ticks are drawn. Labels count down from 90s, and every other tick is
-                // labelled and shaded.
-                for (int gx = 0; gx < 90; gx++)
+                // TicksInTimeline ticks are drawn. Labels count down from 90s, and every other tick
+                // is labelled and shaded.
+                for (int gx = 0; gx < TicksInTimeline; gx++)
                 {
                     float gridX = gx * gridFrequency;
                     float width = 1 * gridFrequency;
@@ -348,7 +347,7 @@ namespace PrincessStudio.Overlay
                     if (gx % 2 == 0)
                     {
                         pDraw.AddRectFilled(pos + new Vector2(0, BarHeight), pos + new Vector2(width, timelineRect.Max.Y), ImGui.ColorConvertFloat4ToU32(new Vector4(1, 1, 1, 0.02f)));
-                        var text = $"{90 - gx}s";
+                        var text = $"{TicksInTimeline - gx}s";
                         pDraw.AddText(pos + new Vector2(5, 0), ImGui.ColorConvertFloat4ToU32(BGTextColor), text);
                     }
                 }
@@ -368,11 +367,11 @@ namespace PrincessStudio.Overlay
                     // already toggled.
                     IsOpenDict.TryAdd(groupName, false);
                     // A unit with no abnormal states gets an empty list and draws no state rows.
-                    var unitStateInputDatas = new List<UnitAbnormalStateChangeData>();
+                    var unitAbnormalStateDatas = new List<UnitAbnormalStateChangeData>();
                     //如果有 AbnormalStateChange 则绘制
                     if (AllUnitAbnormalStateInputDic.TryGetValue(unitid, out List<UnitAbnormalStateChangeData>? value))
                     {
-                        unitStateInputDatas = value;
+                        unitAbnormalStateDatas = value;
                     }
                     var isOpen = RenderCleanupGroupSwitch(groupName, ImGui.GetID(groupName));
                     //Render unitStates
@@ -482,11 +481,11 @@ namespace PrincessStudio.Overlay
                     // Advances past the header row, the action row at depth 1, and the
                     // frame-number text drawn beneath the action bars.
                     cursor.Y += 3 * BarHeight;
-                    var iii = 0;
+                    var position = 0;
                     if (isOpen)
                     {
-                        bool isAbnoumlStateEnd = true;
-                        foreach (var data in unitStateInputDatas)
+                        bool isAbnormalStateEnd = true;
+                        foreach (var data in unitAbnormalStateDatas)
                         {
                             if (data.StartLogicalFrameCount != data.EndLogicalFrameCount || data.StartRenderFrameCount != data.EndRenderFrameCount)
                             {
@@ -497,38 +496,38 @@ namespace PrincessStudio.Overlay
                                 var isEndAbnormalState = data.EndLogicalFrameCount == (int)TicksInTimeline * 60;
                                 var addAbnormalStateToEndList = new List<ToEndAbnormalState>();
                                 var positionOffSetArray = new List<int>();
-                                if (isEndAbnormalState && isAbnoumlStateEnd)
+                                if (isEndAbnormalState && isAbnormalStateEnd)
                                 {
                                     var lookUpResult = addAbnormalStateToEndList.Find(a => a.ChangeData.GetDescription() == data.GetDescription());
                                     if (lookUpResult != null)
                                     {
-                                        iii = lookUpResult.Position;
+                                        position = lookUpResult.Position;
                                         hasEnd = true;
                                     }
                                 }
                                 if (!hasEnd)
                                 {
-                                    for (; iii < positionOffSetArray.Count; iii++)
+                                    for (; position < positionOffSetArray.Count; position++)
                                     {
-                                        if (positionOffSetArray[iii] <= data.StartLogicalFrameCount)
+                                        if (positionOffSetArray[position] <= data.StartLogicalFrameCount)
                                         {
-                                            positionOffSetArray[iii] = data.EndLogicalFrameCount;
+                                            positionOffSetArray[position] = data.EndLogicalFrameCount;
                                             break;
                                         }
                                     }
 
-                                    if (iii >= positionOffSetArray.Count)
+                                    if (position >= positionOffSetArray.Count)
                                     {
                                         positionOffSetArray.Add(data.EndLogicalFrameCount);
                                     }
                                 }
 
                                 if (isEndAbnormalState && !hasEnd)
-                                    addAbnormalStateToEndList.Add(new ToEndAbnormalState(data, iii));
+                                    addAbnormalStateToEndList.Add(new ToEndAbnormalState(data, position));
 
                                 IsHoveredDict.TryAdd(data, true);
                                 var itemId = ImGui.GetID($"{data.GetDescription()}##{data.StartRenderFrameCount}{data.EndRenderFrameCount}");
-                                RenderCleanup(null, data, itemId, iii, data.GetDescription());
+                                RenderCleanup(null, data, itemId, position, data.GetDescription());
 
                                 if (IsHoveredDict[data] && ImGuiExtensions.BeginTooltip())
                                 {
@@ -687,13 +686,13 @@ namespace PrincessStudio.Overlay
                 // negation. The cast to long drops fractional pixels.
                 var rect = new ImRect() { Min = new Vector2(timelineRect.Min.X, timelineRect.Max.Y), Max = new Vector2(timelineRect.Max.X + ScrollBarSize, timelineRect.Max.Y + ScrollBarSize) };
                 ImGui.ScrollbarEx(rect, ImGui.GetID("ScrollH"), ImGuiAxis.X, ref scrollHOffset, (long)ImGui.GetContentRegionAvail().X, (long)contentW, ImDrawFlags.None);
-                TimelineOffset = new Vector2(-(float)scrollHOffset, TimelineOffset.Y);
+                TimelineOffset = new Vector2(-scrollHOffset, TimelineOffset.Y);
 
                 //VBar
                 var scrollVOffset = -(long)TimelineOffset.Y;
                 rect = new ImRect() { Min = new Vector2(timelineRect.Max.X, timelineRect.Min.Y), Max = new Vector2(timelineRect.Max.X + ScrollBarSize, timelineRect.Max.Y) };
                 ImGui.ScrollbarEx(rect, ImGui.GetID("ScrollV"), ImGuiAxis.Y, ref scrollVOffset, (long)ImGui.GetContentRegionAvail().Y, (long)contentH, ImDrawFlags.None);
-                TimelineOffset = new Vector2(TimelineOffset.X, -(float)scrollVOffset);
+                TimelineOffset = new Vector2(TimelineOffset.X, -scrollVOffset);
             }
 
             // Only windows built for a specific battle record their closed state in the shared
