@@ -173,16 +173,16 @@ namespace PrincessStudio.Overlay
                                     ImGui.TableSetColumnIndex(1);
                                     ImGui.SetNextItemWidth(150f);
 
-                                    var _int = ApiController.Session.Config.ClanBattleId;
+                                    var value = ApiController.Session.Config.ClanBattleId;
                                     // Holds the value from before the edit so a change can be
                                     // detected after InputInt.
-                                    var ___int = _int;
+                                    var before = value;
 
-                                    ImGui.InputInt("", ref _int);
+                                    ImGui.InputInt("", ref value);
 
-                                    ApiController.Session.Config.ClanBattleId = _int;
+                                    ApiController.Session.Config.ClanBattleId = value;
 
-                                    refFlagCondition = ___int == _int;
+                                    refFlagCondition = before == value;
                                 }
                                 break;
                             case 1:
@@ -194,14 +194,14 @@ namespace PrincessStudio.Overlay
                                     ImGui.TableSetColumnIndex(1);
                                     ImGui.SetNextItemWidth(150f);
 
-                                    var _int = ApiController.Session.Config.Lap;
-                                    var ___int = _int;
+                                    var value = ApiController.Session.Config.Lap;
+                                    var before = value;
 
-                                    ImGui.InputInt("", ref _int);
+                                    ImGui.InputInt("", ref value);
 
-                                    ApiController.Session.Config.Lap = _int;
+                                    ApiController.Session.Config.Lap = value;
 
-                                    refFlagCondition = ___int == _int;
+                                    refFlagCondition = before == value;
                                 }
                                 break;
                             case 2:
@@ -212,14 +212,14 @@ namespace PrincessStudio.Overlay
                                     ImGui.TableSetColumnIndex(1);
                                     ImGui.SetNextItemWidth(150f);
 
-                                    var _int = ApiController.Session.Config.Seed;
-                                    var ___int = _int;
+                                    var value = ApiController.Session.Config.Seed;
+                                    var before = value;
 
-                                    ImGui.InputInt("", ref _int);
+                                    ImGui.InputInt("", ref value);
 
-                                    ApiController.Session.Config.Seed = _int;
+                                    ApiController.Session.Config.Seed = value;
 
-                                    refFlagCondition = ___int == _int;
+                                    refFlagCondition = before == value;
                                 }
                                 break;
                             case 3:
@@ -234,11 +234,11 @@ namespace PrincessStudio.Overlay
                                     // BattleConfigurations.LimitTimeValue. It leaves
                                     // refFlagCondition true, so this row never triggers
                                     // SaveConfig.
-                                    var _int = BattleConfigurations.LimitTimeValue.Get();
+                                    var value = BattleConfigurations.LimitTimeValue.Get();
 
-                                    ImGui.InputInt("", ref _int);
+                                    ImGui.InputInt("", ref value);
 
-                                    BattleConfigurations.LimitTimeValue.Set(_int);
+                                    BattleConfigurations.LimitTimeValue.Set(value);
                                 }
                                 break;
                         }
@@ -448,16 +448,16 @@ namespace PrincessStudio.Overlay
                                     ImGui.TableSetColumnIndex(1);
                                     ImGui.SetNextItemWidth(150f);
 
-                                    var _int = minionValuesCache[i];
+                                    var value = minionValuesCache[i];
 
-                                    ImGui.InputInt("", ref _int);
+                                    ImGui.InputInt("", ref value);
 
                                     // Enumerable.Range takes a start and a count, so this accepts
                                     // 400000 through 899999 (400000 + 500000 - 1). It is checked
                                     // with a linear scan on every frame.
-                                    if (_int == 0 || Enumerable.Range(400000, 500000).Contains(_int))
+                                    if (value == 0 || Enumerable.Range(400000, 500000).Contains(value))
                                     {
-                                        minionValuesCache[i] = _int;
+                                        minionValuesCache[i] = value;
                                     }
 
                                     // True when the accepted value matches the stored one. Only a
@@ -473,13 +473,13 @@ namespace PrincessStudio.Overlay
                                     ImGui.TableSetColumnIndex(1);
                                     ImGui.SetNextItemWidth(150f);
 
-                                    var _int = minionValuesCache[i];
+                                    var value = minionValuesCache[i];
 
-                                    ImGui.InputInt("", ref _int);
+                                    ImGui.InputInt("", ref value);
 
-                                    if (_int == 0 || Enumerable.Range(400000, 500000).Contains(_int))
+                                    if (value == 0 || Enumerable.Range(400000, 500000).Contains(value))
                                     {
-                                        minionValuesCache[i] = _int;
+                                        minionValuesCache[i] = value;
                                     }
 
                                     refFlagCondition = minionValuesCache[i] == BattleConfigurations.MinionValues.Get()[i];
@@ -493,13 +493,13 @@ namespace PrincessStudio.Overlay
                                     ImGui.TableSetColumnIndex(1);
                                     ImGui.SetNextItemWidth(150f);
 
-                                    var _int = minionValuesCache[i];
+                                    var value = minionValuesCache[i];
 
-                                    ImGui.InputInt("", ref _int);
+                                    ImGui.InputInt("", ref value);
 
-                                    if (_int == 0 || Enumerable.Range(400000, 500000).Contains(_int))
+                                    if (value == 0 || Enumerable.Range(400000, 500000).Contains(value))
                                     {
-                                        minionValuesCache[i] = _int;
+                                        minionValuesCache[i] = value;
                                     }
 
                                     refFlagCondition = minionValuesCache[i] == BattleConfigurations.MinionValues.Get()[i];
@@ -513,13 +513,13 @@ namespace PrincessStudio.Overlay
                                     ImGui.TableSetColumnIndex(1);
                                     ImGui.SetNextItemWidth(150f);
 
-                                    var _int = minionValuesCache[i];
+                                    var value = minionValuesCache[i];
 
-                                    ImGui.InputInt("", ref _int);
+                                    ImGui.InputInt("", ref value);
 
-                                    if (_int == 0 || Enumerable.Range(400000, 500000).Contains(_int))
+                                    if (value == 0 || Enumerable.Range(400000, 500000).Contains(value))
                                     {
-                                        minionValuesCache[i] = _int;
+                                        minionValuesCache[i] = value;
                                     }
 
                                     refFlagCondition = minionValuesCache[i] == BattleConfigurations.MinionValues.Get()[i];
@@ -533,13 +533,13 @@ namespace PrincessStudio.Overlay
                                     ImGui.TableSetColumnIndex(1);
                                     ImGui.SetNextItemWidth(150f);
 
-                                    var _int = minionValuesCache[i];
+                                    var value = minionValuesCache[i];
 
-                                    ImGui.InputInt("", ref _int);
+                                    ImGui.InputInt("", ref value);
 
-                                    if (_int == 0 || Enumerable.Range(400000, 500000).Contains(_int))
+                                    if (value == 0 || Enumerable.Range(400000, 500000).Contains(value))
                                     {
-                                        minionValuesCache[i] = _int;
+                                        minionValuesCache[i] = value;
                                     }
 
                                     refFlagCondition = minionValuesCache[i] == BattleConfigurations.MinionValues.Get()[i];
@@ -605,9 +605,9 @@ namespace PrincessStudio.Overlay
                                 var label = "TalentType" + item;
                                 // Value from before this frame's edit. The combo writes the new
                                 // level straight into TalentLevels through ref.
-                                var cache = (int) ApiController.Session.Config.TalentLevels.ToList()[(int)talentType - 1];
+                                var cache = ApiController.Session.Config.TalentLevels[(int)talentType - 1];
 
-                                CreatePropertyComnboBox(item, label, cache, ref ApiController.Session.Config.TalentLevels[(int)talentType - 1], [.. MasterDataContext.Instance.experienceTalentLevels.Select(x => (int)x.TalentLevel)], flagCondition);
+                                CreatePropertyComboBox(item, label, cache, ref ApiController.Session.Config.TalentLevels[(int)talentType - 1], [.. MasterDataContext.Instance.experienceTalentLevels.Select(x => (int)x.TalentLevel)], flagCondition);
                             
                                 break;
                         }
@@ -616,7 +616,7 @@ namespace PrincessStudio.Overlay
                     ImGui.TreePop();
                 }
 
-                // Runs every frame from CreatePropertyComnboBox, so it has to act only when the
+                // Runs every frame from CreatePropertyComboBox, so it has to act only when the
                 // level actually changed.
                 void flagCondition(int cache, int value)
                 {
@@ -677,9 +677,9 @@ namespace PrincessStudio.Overlay
                         // starting at 0.
                         var e_indexedList = Enumerable.Range(0, 6).ToList();
 
-                        // The callback runs synchronously inside CreatePropertyComnboBox, so the
+                        // The callback runs synchronously inside CreatePropertyComboBox, so the
                         // captured i is still this iteration's index when it runs.
-                        CreatePropertyComnboBox(propertyName, idString, cache, ref _talentNodeIds[i], indexedList,
+                        CreatePropertyComboBox(propertyName, idString, cache, ref _talentNodeIds[i], indexedList,
                             (int cache, int value) =>
                             {
                                 if (cache != value)
@@ -692,7 +692,7 @@ namespace PrincessStudio.Overlay
                             }
                         );
 
-                        CreatePropertyComnboBox(e_propertyName, e_idString, e_cache, ref _talentEnhanceLevels[i], e_indexedList,
+                        CreatePropertyComboBox(e_propertyName, e_idString, e_cache, ref _talentEnhanceLevels[i], e_indexedList,
                             (int cache, int value) =>
                             {
                                 if (cache != value)
@@ -750,9 +750,9 @@ namespace PrincessStudio.Overlay
                     var e_cache = ApiController.Session.Config.TeamSkillLatestNode.EnhanceLevel;
                     var e_indexedList = Enumerable.Range(0, 6).ToList();
 
-                    CreatePropertyComnboBox(propertyName, propertyName, cache, ref _teamNodeId, indexedList, flagConditionNodeId);
+                    CreatePropertyComboBox(propertyName, propertyName, cache, ref _teamNodeId, indexedList, flagConditionNodeId);
 
-                    CreatePropertyComnboBox(e_propertyName, e_propertyName, e_cache, ref _teamEnhanceLevel, e_indexedList, flagConditionEnhanceLevel);
+                    CreatePropertyComboBox(e_propertyName, e_propertyName, e_cache, ref _teamEnhanceLevel, e_indexedList, flagConditionEnhanceLevel);
 
                     ImGui.TreePop();
                 }
@@ -786,7 +786,7 @@ namespace PrincessStudio.Overlay
         /// selected choice is written through ref, the config is saved on change, and
         /// saveAction(cache, value) is then called on every frame, changed or not.
         /// </summary>
-        private static void CreatePropertyComnboBox(string propertyName, string idString, int cache, ref int value, List<int> indexedList, Action<int, int> saveAction)
+        private static void CreatePropertyComboBox(string propertyName, string idString, int cache, ref int value, List<int> indexedList, Action<int, int> saveAction)
         {
             ImGui.PushID(idString);
             {
@@ -909,9 +909,7 @@ namespace PrincessStudio.Overlay
                         // same node does not overwrite it.
                         talentSkillLastEnhancedPageNodeDictionary.TryAdd(preNodeId, enhanceLevel);
 
-                        TalentSkillNode nextSkillNode = MasterDataContext.Instance.talentSkillNodes.SingleOrDefault(x => x.NodeId == preNodeId);
-                        
-                        if (nextSkillNode != null) AddPreNodes(nextSkillNode, talentSkillLastEnhancedPageNodeDictionary);
+                        if (skillNode != null) AddPreNodes(skillNode, talentSkillLastEnhancedPageNodeDictionary);
                     }
                 }
             }
@@ -929,7 +927,7 @@ namespace PrincessStudio.Overlay
                 .Where(tuple => tuple.Item1 != null)
                 .ToList();
 
-            var advilableTalentSkillLastEnhancedPageNodeDictionary = new Dictionary<long, int>();
+            var availableTalentSkillLastEnhancedPageNodeDictionary = new Dictionary<long, int>();
 
             if (currentTalentSkillLastEnhancedPageNodeList.Count != 0)
             {
@@ -940,22 +938,22 @@ namespace PrincessStudio.Overlay
                     .OrderByDescending(group => group.Key)
                     .FirstOrDefault() ?? throw new NullReferenceException())
                 {
-                    advilableTalentSkillLastEnhancedPageNodeDictionary.TryAdd(
+                    availableTalentSkillLastEnhancedPageNodeDictionary.TryAdd(
                         talentSkillNode.NodeId, enhanceLevel);
 
-                    AddPreNodes(talentSkillNode, advilableTalentSkillLastEnhancedPageNodeDictionary);
+                    AddPreNodes(talentSkillNode, availableTalentSkillLastEnhancedPageNodeDictionary);
                 }
             }
 
             // If nothing was collected, an empty list is pushed, leaving the client with no
             // enhanced nodes.
-            var il2cppDictionary = new Il2CppSystem.Collections.Generic.List<Elements.TalentSkillNodeInfo>();
+            var il2cppList = new Il2CppSystem.Collections.Generic.List<Elements.TalentSkillNodeInfo>();
 
-            if (advilableTalentSkillLastEnhancedPageNodeDictionary.Any())
+            if (availableTalentSkillLastEnhancedPageNodeDictionary.Any())
             {
-                foreach (var kvp in advilableTalentSkillLastEnhancedPageNodeDictionary)
+                foreach (var kvp in availableTalentSkillLastEnhancedPageNodeDictionary)
                 {
-                    il2cppDictionary.Add(new Elements.TalentSkillNodeInfo
+                    il2cppList.Add(new Elements.TalentSkillNodeInfo
                     {
                         node_id = Convert.ToInt32(kvp.Key),
                         enhance_level = kvp.Value
@@ -963,7 +961,7 @@ namespace PrincessStudio.Overlay
                 }
             }
 
-            Singleton<UserData>.Instance.PrincessKnightInfo.SetTalentSkillLastEnhancedPageNodeList(il2cppDictionary);
+            Singleton<UserData>.Instance.PrincessKnightInfo.SetTalentSkillLastEnhancedPageNodeList(il2cppList);
         }
 
         /// <summary>
