@@ -42,7 +42,7 @@ namespace PrincessStudio.Overlay
         public override void Show()
         {
             // When the menu bar is null the expression gives false, so the window is still drawn.
-            if (!PsImGuiOverlay.m_menuBar?.buttons[(BuffParamKind.Tendency, $"{PsImGuiWindows.BattleResult}")].Item2 ?? false)
+            if (!PsImGuiOverlay.m_menuBar?.buttons[(BuffParamKind.Tendency, $"{PsImGuiWindows.BattleResult}")].state ?? false)
                 return;
 
             ImGui.SetNextWindowPos(new(0, 23));

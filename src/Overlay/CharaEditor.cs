@@ -69,7 +69,7 @@ public class CharaEditor : Window
             for (int row = 0; row < BatchEditorParameter.Length; row++)
                 BatchEditorParameter[row] = InputText(HeaderColumn[row], BatchEditorParameter[row]);
         }
-        else if (config.Characters.FirstOrDefault(Selectable2) is { } unit)
+        else if (config.Characters.FirstOrDefault(Selectable) is { } unit)
         {
             for (int row = 0; row < HeaderColumn.Length; row++)
                 InputUnit(row, unit, HeaderColumn);
@@ -91,7 +91,7 @@ public class CharaEditor : Window
         UnityMainThreadDispatcher.Enqueue(() =>
         {
             foreach (var icon in ShaderResourceViews.Values) icon.iconTexture?.Dispose();
-            ShaderResourceViews = keys.ToDictionary(key => key, key => ((ShaderResourceView?)CreateIconView(key.unitId), false));
+            ShaderResourceViews = keys.ToDictionary(key => key, key => (CreateIconView(key.unitId), false));
         });
     }
 
@@ -104,7 +104,7 @@ public class CharaEditor : Window
         // Only unitId is compared, so every battle position of the same unit matches.
         return x.Key.unitId == selectedUnit;
     }
-    private bool Selectable2(CharacterProto x)
+    private bool Selectable(CharacterProto x)
     {
         return x.unit_id == selectedUnit;
     }
@@ -151,12 +151,12 @@ public class CharaEditor : Window
                     return;
 
                 //udpate menubar window default values
-                var buffButton = menuBar.buttons.Where(x => x.Key == (item1: BuffParamKind.Label, item2: "BatchEdit") && x.Value.Item2).FirstOrDefault();
+                var buffButton = menuBar.buttons.Where(x => x.Key == (BuffParamKind.Label, "BatchEdit") && x.Value.state).FirstOrDefault();
 
                 // When no open BatchEdit button is found, FirstOrDefault returns a default pair
-                // whose Item2 is false, so nothing is reset.
-                if (buffButton.Value.Item2)
-                    menuBar.buttons[buffButton.Key] = (buffButton.Value.Item1, false, buffButton.Value.Item3, buffButton.Value.Item4, null);
+                // whose state is false, so nothing is reset.
+                if (buffButton.Value.state)
+                    menuBar.buttons[buffButton.Key] = (buffButton.Value.effect, false, buffButton.Value.hide, buffButton.Value.OnClick, null);
             }
             ImGui.PopStyleVar();
             ImGui.PopStyleColor(1);
@@ -229,12 +229,12 @@ public class CharaEditor : Window
         // The maximum level is the highest TeamLevel minus one. A top TeamLevel of 200 gives
         // "199".
         parameters[0] = $"{MasterDataContext.Instance.experienceTeams.MaxBy(x => x.TeamLevel)?.TeamLevel - 1}";
-        parameters[1] = $"{6}";
-        parameters[2] = $"{12}";
+        parameters[1] = "6";
+        parameters[2] = "12";
         // Takes the highest promotion of the first run of equal UnitId rows only, so the result
         // depends on the order of UnitPromotions. It throws if that table is empty.
         parameters[3] = $"{MasterDataContext.Instance.UnitPromotions.ToArray().GroupWhile((preceding, next) => preceding.UnitId == next.UnitId).ToArray()[0].MaxBy(x => x.PromotionLevel)?.PromotionLevel}";
-        parameters[4] = $"{555555}";
+        parameters[4] = "555555";
         parameters[5] = $"{MasterDataContext.Instance.experienceTeams.MaxBy(x => x.TeamLevel)?.TeamLevel - 1}";
         parameters[6] = $"{MasterDataContext.Instance.experienceTeams.MaxBy(x => x.TeamLevel)?.TeamLevel - 1}";
         parameters[7] = $"{MasterDataContext.Instance.experienceTeams.MaxBy(x => x.TeamLevel)?.TeamLevel - 1}";
@@ -246,7 +246,7 @@ public class CharaEditor : Window
                         .Where(x => x.Rank == (MasterDataContext.Instance.UniqueEquipmentRankups.MaxBy(x => x.UniqueEquipRank)?.UniqueEquipRank + 1))
                         .Max(x => x.EnhanceLevel)}";
 
-        parameters[10] = $"{5}";
+        parameters[10] = "5";
         return parameters;
     }
 
@@ -254,17 +254,17 @@ public class CharaEditor : Window
     {
         string[] parameters = new string[11];
         parameters[0] = $"{MasterDataContext.Instance.experienceTeams.MinBy(x => x.TeamLevel)?.TeamLevel}";
-        parameters[1] = $"{1}";
-        parameters[2] = $"{1}";
+        parameters[1] = "1";
+        parameters[2] = "1";
         parameters[3] = $"{MasterDataContext.Instance.UnitPromotions.MinBy(x => x.PromotionLevel)?.PromotionLevel}";
-        parameters[4] = $"{"------"}";
+        parameters[4] = "------";
         parameters[5] = $"{MasterDataContext.Instance.experienceTeams.MinBy(x => x.TeamLevel)?.TeamLevel}";
         parameters[6] = $"{MasterDataContext.Instance.experienceTeams.MinBy(x => x.TeamLevel)?.TeamLevel}";
         parameters[7] = $"{MasterDataContext.Instance.experienceTeams.MinBy(x => x.TeamLevel)?.TeamLevel}";
         parameters[8] = $"{MasterDataContext.Instance.experienceTeams.MinBy(x => x.TeamLevel)?.TeamLevel}";
 
-        parameters[9] = $"{0}";
-        parameters[10]= $"{0}";
+        parameters[9] = "0";
+        parameters[10]= "0";
         return parameters;
     }
 

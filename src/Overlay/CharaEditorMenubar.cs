@@ -31,8 +31,8 @@ internal class CharaEditorMenubar : MenuBar
     public CharaEditorMenubar(string identifier)
     {
         this.identifier = identifier;
-        // Item2 of each entry is read elsewhere as its on/selected state; Item4 is the click
-        // handler and Item5 the shown text.
+        // The state of each entry is read elsewhere as its on/selected state; OnClick is the
+        // click handler and text the shown text.
         buttons.Add((BuffParamKind.Label, "Save"), (false, false, false, OnClickSaveButton, null));
         // The BatchEdit button to turn batchedit on/off
         buttons.Add((BuffParamKind.Label, "BatchEdit"), (true, true, false, null, null));
@@ -58,21 +58,21 @@ internal class CharaEditorMenubar : MenuBar
     private void OnClickSaveButton()
     {
         // this is used to edit all characters at once
-        if (buttons[(BuffParamKind.Label, "BatchEdit")].Item2)
+        if (buttons[(BuffParamKind.Label, "BatchEdit")].state)
         {
             // Both configs must be loaded even though only one is edited; otherwise the click does
             // nothing, not even a save.
             if (ApiController.Session.Config == null || ApiController.Session.OpponentConfig == null) return;
 
             // Unit id 170101 is left out of batch edits.
-            var SelectedConfig = buttons[(BuffParamKind.Character, "Self")].Item2 ?
+            var selectedCharacters = buttons[(BuffParamKind.Character, "Self")].state ?
                 ApiController.Session.Config.Characters.Where(units => units.unit_id != 170101).ToArray() :
                 ApiController.Session.OpponentConfig.Characters.Where(units => units.unit_id != 170101).ToArray();
             // The index order 0..10 of this array fixes which field each value sets; indices past
             // 10 are ignored and missing ones leave the field unchanged.
             var defaultParameters = CharaEditor.BatchEditorParameter;
 
-            Parallel.ForEach(SelectedConfig, config =>
+            Parallel.ForEach(selectedCharacters, config =>
             {
                 // Each index writes a different field of the same unit, so the parallel iterations
                 // never write the same member.
@@ -88,7 +88,7 @@ internal class CharaEditorMenubar : MenuBar
                             // others are capped, e.g. a requested 6 becomes 5.
                             config.rarity =
                                 Convert.ToInt64(defaultParameters[i]) > 5
-                                    ? SelectedConfig.Where(units => units.unit_id == config.unit_id)
+                                    ? selectedCharacters.Where(units => units.unit_id == config.unit_id)
                                         .Select(r => MasterDataContext.Instance.UnitRarities
                                             .Where(y => y.Rarity == 6).Select(x => x.UnitId)
                                             .Contains(r.unit_id)
@@ -102,7 +102,7 @@ internal class CharaEditorMenubar : MenuBar
                             // for units with a rarity-6 entry, otherwise 8.
                             config.love =
                                 Convert.ToInt64(defaultParameters[i]) > 8
-                                    ? SelectedConfig.Where(units => units.unit_id == config.unit_id)
+                                    ? selectedCharacters.Where(units => units.unit_id == config.unit_id)
                                         .Select(r => MasterDataContext.Instance.UnitRarities
                                             .Where(y => y.Rarity == 6).Select(x => x.UnitId)
                                             .Contains(r.unit_id)
@@ -154,7 +154,7 @@ internal class CharaEditorMenubar : MenuBar
 
         // Saves the first selected Character button; if none is selected the key text is null, no
         // case matches and nothing is saved.
-        switch (buttons.Where(x => x.Key.Item1 == BuffParamKind.Character && x.Value.Item2).FirstOrDefault().Key.Item2)
+        switch (buttons.Where(x => x.Key.Kind == BuffParamKind.Character && x.Value.state).FirstOrDefault().Key.Key)
         {
             case "Self":
                 RpcManager.SaveConfig();
@@ -171,7 +171,7 @@ internal class CharaEditorMenubar : MenuBar
     private void OnClickImportExcelButton()
     {
         // Read before the modal dialog, so the target team is the one selected at click time.
-        var isSelf = buttons[(BuffParamKind.Character, "Self")].Item2;
+        var isSelf = buttons[(BuffParamKind.Character, "Self")].state;
 
         try
         {
@@ -196,14 +196,14 @@ internal class CharaEditorMenubar : MenuBar
             if (results == null) return;
 
             // Apply all configuration available in Excel Sheet
-            var Config = isSelf ? ApiController.Session.Config.Characters : ApiController.Session.OpponentConfig.Characters;
+            var characters = isSelf ? ApiController.Session.Config.Characters : ApiController.Session.OpponentConfig.Characters;
 
 
             foreach (var r in results)
             {
                 // An unparsable id leaves 0, which then matches only a unit with id 0.
                 int.TryParse(r?[0], out var id);
-                var unit = Config.Where(x => x.unit_id == id).FirstOrDefault();
+                var unit = characters.Where(x => x.unit_id == id).FirstOrDefault();
                 if (unit != null)
                 {
                     // Every cell that fails to parse stores -1 rather than keeping the old value.
@@ -240,7 +240,7 @@ internal class CharaEditorMenubar : MenuBar
                         {
                             foreach (var pair in skinUpgrades)
                             {
-                                var unitProperty = Config.Where(x => x.unit_id == pair.Key).FirstOrDefault();
+                                var unitProperty = characters.Where(x => x.unit_id == pair.Key).FirstOrDefault();
                                 if (unitProperty != null)
                                 {
                                     unitProperty.love = pair.Value;
@@ -252,7 +252,7 @@ internal class CharaEditorMenubar : MenuBar
             }
             RpcManager.SetNextTimeSendAll();
 
-            switch (buttons.Where(x => x.Key.Item1 == BuffParamKind.Character && x.Value.Item2).FirstOrDefault().Key.Item2)
+            switch (buttons.Where(x => x.Key.Kind == BuffParamKind.Character && x.Value.state).FirstOrDefault().Key.Key)
             {
                 case "Self":
                     RpcManager.SaveConfig();
@@ -281,13 +281,13 @@ internal class CharaEditorMenubar : MenuBar
         // The label must be updated first because the switch below reads it, and its text must
         // equal the enum names.
         buttons[(BuffParamKind.Label, "BatchEditorParameterType")] =
-            (buttons[(BuffParamKind.Label, "BatchEditorParameterType")].Item1,
-                buttons[(BuffParamKind.Label, "BatchEditorParameterType")].Item2,
-                buttons[(BuffParamKind.Label, "BatchEditorParameterType")].Item3,
-                buttons[(BuffParamKind.Label, "BatchEditorParameterType")].Item4,
+            (buttons[(BuffParamKind.Label, "BatchEditorParameterType")].effect,
+                buttons[(BuffParamKind.Label, "BatchEditorParameterType")].state,
+                buttons[(BuffParamKind.Label, "BatchEditorParameterType")].hide,
+                buttons[(BuffParamKind.Label, "BatchEditorParameterType")].OnClick,
                 $"{batchEditorParameterType}");
 
-        switch (buttons[(BuffParamKind.Label, "BatchEditorParameterType")].Item5)
+        switch (buttons[(BuffParamKind.Label, "BatchEditorParameterType")].text)
         {
             case "Max":
                 CharaEditor.BatchEditorParameter = CharaEditor.BatchEditorMaxParameter();

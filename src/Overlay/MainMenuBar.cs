@@ -11,7 +11,7 @@ public class MainMenuBar : MenuBar
 {
     public MainMenuBar()
     {
-        // ResetLayout starts with Item2 set, unlike the window buttons.
+        // ResetLayout starts with its state set, unlike the window buttons.
         buttons.Add((BuffParamKind.Label, "ResetLayout"), (false, true, false, null, null));
 
         // Windows tools and Settings windows activated by menubar

@@ -32,12 +32,12 @@ namespace PrincessStudio.Overlay
 
                 // m_menuBar stays null until InitializeOverlay runs.
                 if (m_menuBar == null) return;
-                // Buttons are keyed by (Kind, Key); Item2 is the pressed state. It is cleared
-                // before the reset, keeping Item1, so the layout resets once per click.
-                if (m_menuBar.buttons[(Kind: BuffParamKind.Label, Key: "ResetLayout")].Item2)
+                // Buttons are keyed by (Kind, Key); state is the pressed state. It is cleared
+                // before the reset, keeping effect, so the layout resets once per click.
+                if (m_menuBar.buttons[(Kind: BuffParamKind.Label, Key: "ResetLayout")].state)
                 {
                     // Reset layout button action is done, let's unset the button state and display the default layout
-                    m_menuBar.buttons[(Kind: BuffParamKind.Label, Key: "ResetLayout")] = (m_menuBar.buttons[(Kind: BuffParamKind.Label, Key: "ResetLayout")].Item1, false, false, null, null);
+                    m_menuBar.buttons[(Kind: BuffParamKind.Label, Key: "ResetLayout")] = (m_menuBar.buttons[(Kind: BuffParamKind.Label, Key: "ResetLayout")].effect, false, false, null, null);
                     // The reset runs before any window's Show in this frame.
                     ResetToDefaultLayout(mainDockSpace);
                 }
