@@ -325,7 +325,7 @@ namespace PrincessStudio.Overlay
 
             // Rows reaching this filter need at least eight fields or l[7] throws. The frames are
             // grouped per unit id and stored as float.
-            var frames = csv_logs.Where(i => i[0] == 7)
+            var frames = csv_logs.Where(i => i[0] == (long)Elements.eBattleLogType.BUTTON_TAP)
                                  .Select(l => (l[2], l[7]))
                                  .GroupBy(l => l.Item1)
                                  .ToDictionary(g => g.Key, g => g.Select(t => (float)t.Item2).ToList());
@@ -396,8 +396,6 @@ namespace PrincessStudio.Overlay
         }
         private static void AlignForWidth(float width, float alignment = 0.5f)
         {
-            ImGuiStylePtr style = ImGui.GetStyle();
-
             float avail = ImGui.GetContentRegionAvail().X;
 
             // With avail 400 and width 256 the offset is 72. A negative offset leaves the cursor
@@ -545,9 +543,9 @@ namespace PrincessStudio.Overlay
 
             if (ImGui.MenuItem("Edit Timeline Using Assembly File") && AutoUB_CLI.Editor != null)
             {
-                var dll_file = EXCELHelper.GenerateLua2AsmString(instance);
-                var json_file = EXCELHelper.CreateUnitInfos(instance);
-                var format = dll_file + "//" + json_file;
+                var asm_text = EXCELHelper.GenerateLua2AsmString(instance);
+                var json_text = EXCELHelper.CreateUnitInfos(instance);
+                var format = asm_text + "//" + json_text;
                 AutoUB_CLI.Editor.AllText = format;
             }
 

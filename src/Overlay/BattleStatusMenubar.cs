@@ -11,11 +11,10 @@ namespace PrincessStudio.Overlay
         public BattleStatusMenubar(string identifier)
         {
             this.identifier = identifier;
-			System.Collections.Generic.List<string> list = Enum.GetNames(typeof(BuffParamKind)).ToList();
-			foreach (string text in list)
+			foreach (string text in Enum.GetNames(typeof(BuffParamKind)))
 			{
 				// NUM and NONE get no filter button.
-				if (!(text == "NUM") && !(text == "NONE"))
+				if (text != "NUM" && text != "NONE")
 				{
 					var (success, localized) = Plugin.LocalizationManager.GetLocalizedString(text);
 					// Kinds without a localized string get no button.

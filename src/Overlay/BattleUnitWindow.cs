@@ -147,7 +147,7 @@ namespace PrincessStudio.Overlay
                     PsImGuiWindows.EnemyDebuffStatusPanel => BattleData.LogBattleStatusY.Instance.UnitCtrls.ToList()[this.Index - 1].Value,
                     PsImGuiWindows.PartyAttackPatternPanel => BattleData.BuffBattleStatusZ.Instance.UnitCtrls.Reverse().ToList()[this.Index - 1].Value,
                     PsImGuiWindows.EnemyAttackPatternPanel => BattleData.LogBattleStatusZ.Instance.UnitCtrls.Reverse().ToList()[this.Index - 1].Value,
-                    _ => (UnitStatus?)null,
+                    _ => null,
                 };
             }
             catch (IndexOutOfRangeException)

@@ -92,9 +92,7 @@ internal class BackgroundLoader
                 }
             };
 
-            var resView = new ShaderResourceView(texture.Device, texture, srvDesc);
-
-            return resView;
+            return new ShaderResourceView(texture.Device, texture, srvDesc);
         }
     }
 

@@ -10,7 +10,7 @@ public static class ImColorExtensions
     public static ImColor ColorFromString(this string pName)
     {
         // Dividing by about 2^32 maps the hash onto roughly 0..1, giving each name a stable hue.
-        float h = HashString(pName) / 4.2949673e+09f;
+        float h = HashString(pName) / (float)uint.MaxValue;
         return HSVtoRGB(h, 0.5f, 0.6f);
     }
 

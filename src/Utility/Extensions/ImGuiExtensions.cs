@@ -14,14 +14,14 @@ public static class ImGuiExtensions
     public static unsafe bool ItemAdd(ImRect bb, uint id)
     {
         ImRect* nav_bb = null;
-        IntPtr extra_flags = (IntPtr)0;
+        IntPtr extra_flags = IntPtr.Zero;
 
         return ImGuiNative.igItemAdd(bb, id, nav_bb, extra_flags) != 0;
     }
 
     public static unsafe bool ItemAdd(ImRect bb, uint id, ImRectPtr nav_bb)
     {
-        IntPtr extra_flags = (IntPtr)0;
+        IntPtr extra_flags = IntPtr.Zero;
 
         return ImGuiNative.igItemAdd(bb, id, nav_bb.NativePtr, extra_flags) != 0;
     }

@@ -14,12 +14,10 @@ namespace PrincessStudio.Utility.Extensions
         /// </summary>
         public static Vector2 ImClamp(this Vector2 v, Vector2 mn, Vector2 mx)
         {
-            Vector2 result;
             float _x = Math.Clamp(v.X, mn.X, mx.X);
             float _y = Math.Clamp(v.Y, mn.Y, mx.Y);
-            result = new Vector2(_x, _y);
 
-            return result;
+            return new Vector2(_x, _y);
         }
     }
 }
