@@ -110,8 +110,8 @@ internal class AutoUB_GUI : Window
                     {
                         // SelectedUb holds one highlighted index per column.
                         int default_index = refTimeLine[SelectedTimeLine].PlayerGroupData.SelectedUb[column];
-                        bool is_seleceted = i == default_index;
-                        if (ImGui.Selectable($"{uBExecTimes[i]}", is_seleceted, ImGuiSelectableFlags.AllowDoubleClick))
+                        bool is_selected = i == default_index;
+                        if (ImGui.Selectable($"{uBExecTimes[i]}", is_selected, ImGuiSelectableFlags.AllowDoubleClick))
                         {
                             refTimeLine[SelectedTimeLine].PlayerGroupData.SelectedUb[column] = i;
                             SaveTimeLines();

@@ -59,14 +59,14 @@ namespace PrincessStudio.Overlay
                 // Three times the width of "All Units", to leave room for resolved unit names.
                 ImGui.SetNextItemWidth(3 * ImGui.CalcTextSize("All Units").X);
                 // Preview item
-                var unit_id = ApiController.Session.SessionId != null && filter_unit_index != 0
+                var preview_name = ApiController.Session.SessionId != null && filter_unit_index != 0
                     ? Convert.ToInt32(unit_list[filter_unit_index]) >= 200000
                         ? MasterDataContext.Instance.EnemyParameters.Where(x => x.EnemyId == Convert.ToInt32(unit_list[filter_unit_index])).FirstOrDefault()?.Name
                         : MasterDataContext.Instance.UnitData.Where(x => x.UnitId == Convert.ToInt32(unit_list[filter_unit_index])).FirstOrDefault()?.UnitName
                     : "All Units";
 
                 // Filter by unit
-                if (ImGui.BeginCombo("Unit Filter", unit_id))
+                if (ImGui.BeginCombo("Unit Filter", preview_name))
                 {
                     for (int i = 0; i < unit_list.Count; i++)
                     {
