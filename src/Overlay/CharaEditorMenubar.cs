@@ -31,8 +31,8 @@ internal class CharaEditorMenubar : MenuBar
     public CharaEditorMenubar(string identifier)
     {
         this.identifier = identifier;
-        // The state of each entry is read elsewhere as its on/selected state; OnClick is the
-        // click handler and text the shown text.
+        // Each entry's state is read elsewhere as on/selected; OnClick is its click handler and
+        // text its shown label.
         buttons.Add((BuffParamKind.Label, "Save"), (false, false, false, OnClickSaveButton, null));
         // The BatchEdit button to turn batchedit on/off
         buttons.Add((BuffParamKind.Label, "BatchEdit"), (true, true, false, null, null));
